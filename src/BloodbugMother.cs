@@ -368,6 +368,42 @@ namespace QuameNix
                                                   Title, wall.collider.name, moved.magnitude, phase));
         }
 
+        /// <summary>
+        /// Puts her back at a point, as when she strays out of her room (RunLevels' leash). The wall
+        /// check starts again from there, so the jump back is not read as a pass through a wall.
+        /// </summary>
+        public static void PutBack(GameObject mini, Vector3 at)
+        {
+            var me = mini != null ? mini.GetComponent<BloodbugMother>() : null;
+            if (me == null || me.den == null || me.den.dead || me.rigid == null) return;
+            var from = me.transform.position;
+            me.rigid.position = at;
+            me.transform.position = at;
+            if (!me.rigid.isKinematic) me.rigid.linearVelocity = Vector3.zero;
+            // The next FixedUpdate only stores the new spot.
+            me.clearSet = false;
+            switch (me.phase)
+            {
+                case Phase.Flee:
+                    // Her landing spot was out there: she now settles under the point instead.
+                    me.landAt = at;
+                    me.landOnHit = false;
+                    break;
+                case Phase.Landed:
+                    // Down again on what lies under the point.
+                    me.landOnHit = false;
+                    me.Land();
+                    break;
+                case Phase.Shake:
+                    // Whoever held her lets go; she hunts from here.
+                    me.Release();
+                    me.EndShake();
+                    me.Hunt(false);
+                    break;
+            }
+            ArenaPlugin.Log.LogInfo(string.Format("{0}: left the room at {1}, put back at {2} ({3})", Title, from, at, me.phase));
+        }
+
         /// <summary>The nearest wall along the move, leaving out her own colliders and bodies.</summary>
         bool WallBetween(Vector3 from, Vector3 moved, out RaycastHit wall)
         {

@@ -56,11 +56,6 @@ namespace QuameNix
             public bool FromStart => boss == null && kills <= 0;
             public bool unlocked => FromStart || Save.Unlocked.Contains(id);
             /// <summary>
-            /// Caps the shown count at the goal, so 450 kills against a 300 goal reads "
-            /// (300/300)".
-            /// </summary>
-            public string Progress => kills > 0 ? $" ({Mathf.Min(Save.Kills, kills)}/{kills})" : "";
-            /// <summary>
             /// Only says the condition is met; the unlock is recorded in the save by CheckUnlocks,
             /// and 'unlocked' reads the save.
             /// </summary>

@@ -64,6 +64,11 @@ namespace QuameNix
             public bool FromStart { get { return boss == null && kills <= 0 && !found; } }
             public bool unlocked { get { return FromStart || Save.Unlocked.Contains(id); } }
             /// <summary>
+            /// Caps the shown count at the goal, so 450 kills against a 300 goal reads "
+            /// (300/300)".
+            /// </summary>
+            public string Progress => kills > 0 ? $" ({Mathf.Min(Save.Kills, kills)}/{kills})" : "";
+            /// <summary>
             /// A found item with no boss or kill goal never meets its condition here and only
             /// unlocks through Touched.
             /// </summary>

@@ -66,6 +66,19 @@ namespace QuameNix
             ArenaPlugin.Log.LogInfo($"Coin purse: pouch {at}");
         }
 
+        /// <summary>arenaitem arena_coin_purse: one purse, said in the console; none without a game or
+        /// while one is held.</summary>
+        public static void GiveByCommand()
+        {
+            var inv = Inventory.instance;
+            if (CL_GameManager.gMan == null || inv == null) { CommandConsole.Log("Coin purse: not in a game."); return; }
+            // at is set only by Give, so the pouch at that index is the purse given before.
+            if (at >= 0 && at < inv.extraPouches.Count) { CommandConsole.Log("Coin purse: you already have one."); return; }
+            Give();
+            CommandConsole.Log(at >= 0 ? "Coin purse: given. It holds roach coins only, up to five."
+                : "Coin purse: no room for another pouch (4 max).");
+        }
+
         public static void Clear() { at = -1; }
 
         static bool IsPurse(Inventory.Pouch p)

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using SizedMobs;
+using static QuameNix.SizedMobs;
 using UnityEngine;
 using WKMapLoader;
 

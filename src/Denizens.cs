@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using SizedMobs;
+using static QuameNix.SizedMobs;
 using UnityEngine;
-using Waves;
+using static QuameNix.Waves;
 using Random = UnityEngine.Random;
 
 namespace QuameNix
@@ -529,14 +529,14 @@ namespace QuameNix
                 born = Time.time;
                 systems = GetComponentsInChildren<UnityEngine.ParticleSystem>(true);
                 // The puff's own self-destroying scripts would end it early.
-                foreach (var m in GetComponentsInChildren<UnityEngine.MonoBehaviour>(true))
+                foreach (var mb in GetComponentsInChildren<UnityEngine.MonoBehaviour>(true))
                 {
-                    if (m == this) continue;
-                    var n = m.GetType().Name;
+                    if (mb == this) continue;
+                    var n = mb.GetType().Name;
                     // Matched by type name only; any script whose name holds one of these words is
                     // turned off.
                     if (n.Contains("Destroy") || n.Contains("Lifetime") || n.Contains("Timer"))
-                        m.enabled = false;
+                        mb.enabled = false;
                 }
                 // Picks the system with the largest start size, or null if there are none.
                 gas = systems.OrderByDescending(s => s.main.startSize.constantMax).FirstOrDefault();

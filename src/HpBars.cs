@@ -386,7 +386,7 @@ namespace QuameNix
                 for (int i = 0; i < 2; i++) p -= 2 * Mathf.Max(Vector2.Dot(i == 0 ? n2 : n3, p), 0) * (i == 0 ? n2 : n3);
                 p.x = Mathf.Abs(p.x);
                 p.y -= .44f;
-                var a = .5f * new Vector2(-n2.y, n2.x) - Vector2.up, w = p - a * Mathf.Clamp(Vector2.Dot(p, a) / Vector2.Dot(a, a), 0, .44f);
+                Vector2 a = .5f * new Vector2(-n2.y, n2.x) - Vector2.up, w = p - a * Mathf.Clamp(Vector2.Dot(p, a) / Vector2.Dot(a, a), 0, .44f);
                 float u = p.y * a.x - p.x * a.y;
                 float d = w.magnitude;
                 return u > 0 ? d : -d;                // negative inside

@@ -8,12 +8,6 @@ namespace QuameNix;
 
 // The teen barnacle: a small barnacle whose roots reach out to nearby surfaces and raise a small
 // barnacle at each point. It is shielded until its roots are cut; a cut root hunts you.
-internal class MotherChild : MonoBehaviour
-{
-    public const string Id = "arenaboss_barnacle_mother_child";
-    public MotherBarnacle mother;
-}
-
 internal class MotherTeen : MonoBehaviour
 {
     public const string Title = "Teen Barnacle";

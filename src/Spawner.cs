@@ -262,7 +262,7 @@ namespace QuameNix
             var go = UnityEngine.Object.Instantiate(prefab, at, face, parent);
             // The prefab may be stored inactive.
             go.SetActive(true);
-            made.Add(go);
+            if (keep) made.Add(go);
             var d = go.GetComponent<Denizen>() ?? go.GetComponentInChildren<Denizen>();
             if (d != null) HpBars.Track(d, null, false);
             return go;
