@@ -64,7 +64,9 @@ namespace QuameNix
         Transform body;
         RectTransform tipBox;
         Hover tipFor;
+        /// <summary>The tabs' buttons, named "Tab_" and the tab's name; own ones if the window had too few.</summary>
         Button[] tabs;
+        bool own;
         int shown;
 
         void Start()
@@ -129,10 +131,12 @@ namespace QuameNix
                     if (r != null) r.sizeDelta = new Vector2(names[i].Length * 7f + 16f, r.sizeDelta.y);
                     int at = i;
                     tabs[i].onClick.AddListener(() => Show(at));
+                    tabs[i].name = "Tab_" + names[i];
                 }
                 return;
             }
             if (group != null) group.gameObject.SetActive(false);
+            own = true;
             tabs = new Button[names.Length];
             // Own tabs share the left two thirds of the strip above the body.
             float w = (BodyRight - BodyLeft) * 0.66f / Mathf.Max(1, names.Length);
@@ -147,16 +151,13 @@ namespace QuameNix
         }
 
         /// <summary>Shows tab i's page and hides the others.</summary>
-        protected void Show(int i)
+        void Show(int i)
         {
             shown = Mathf.Clamp(i, 0, pages.Length - 1);
             for (int j = 0; j < pages.Length; j++) pages[j].root.SetActive(j == shown);
             // Own tabs light up when theirs is shown; the game's keep their own look.
-            foreach (var t in tabs)
-            {
-                var img = t != null && t.name.StartsWith("Tab_") ? t.GetComponent<Image>() : null;
-                if (img != null) img.color = t == tabs[shown] ? Gold : Dark;
-            }
+            if (own)
+                for (int j = 0; j < tabs.Length; j++) tabs[j].GetComponent<Image>().color = j == shown ? Gold : Dark;
         }
 
         // --- drawing -----------------------------------------------------

@@ -103,23 +103,39 @@ public class CL_GameManager : MonoBehaviour
         }
     }
 
-    /// <summary>The game's spawnitem: "name [count]", dropped in front of the player.</summary>
+    /// <summary>The game's spawnitem: "name [count] name [count] ...", given to the player (a free hand, else the
+    /// inventory), or dropped in front when there is no inventory.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnItem(string[] args)
     {
         if (args == null || args.Length == 0) { CommandConsole.Log("spawnitem <name> [count]"); return; }
-        int count = args.Length > 1 && int.TryParse(args[1], out var c) ? Mathf.Clamp(c, 1, 100) : 1;
-        var asset = CL_AssetManager.GetAssetGameObject(args[0], "");
-        var io = asset != null ? asset.GetComponent<Item_Object>() : null;
-        if (io == null || io.itemData == null) { CommandConsole.Log("No item named " + args[0]); return; }
-        for (int k = 0; k < count; k++)
+        for (int a = 0; a < args.Length; a++)
         {
-            var item = io.itemData.GetClone(io.itemData);
-            var drop = item.GetDropObject(true);
-            drop.transform.position = SpawnPoint(k);
-            drop.gameObject.SetActive(true);
+            string name = args[a];
+            int count = 1;
+            if (a + 1 < args.Length && int.TryParse(args[a + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var c)) { count = Mathf.Clamp(c, 1, 100); a++; }
+            var asset = CL_AssetManager.GetAssetGameObject(name, "");
+            var io = asset != null ? asset.GetComponent<Item_Object>() : null;
+            if (io == null || io.itemData == null) { CommandConsole.Log("No item named " + name); continue; }
+            var inv = Inventory.instance;
+            for (int k = 0; k < count; k++)
+            {
+                var item = io.itemData.GetClone(io.itemData);
+                if (inv != null)
+                {
+                    int free = Array.FindIndex(inv.itemHands, h => h.currentItem == null);
+                    if (free >= 0) inv.AddItemToHand(item, free);
+                    else inv.AddItemToInventoryScreen(Vector3.zero, item, true);
+                }
+                else
+                {
+                    var drop = item.GetDropObject(true);
+                    drop.transform.position = SpawnPoint(k);
+                    drop.gameObject.SetActive(true);
+                }
+            }
+            CommandConsole.Log($"Spawned {count} {io.itemData.prefabName}");
         }
-        CommandConsole.Log($"Spawned {count} {args[0]}");
     }
 
     /// <summary>The game's loadlevels: replaces the loaded levels with the named ones, stacked.</summary>

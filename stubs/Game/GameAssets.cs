@@ -79,6 +79,8 @@ public static class GameAssets
     {
         var go = Blank(name);
         go.AddComponent<BoxCollider>();
+        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name + "_Mesh" };
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MAT_" + name };
         var io = go.AddComponent<Item_Object>();
         var hand = Blank(name + "_Hand");
         var hi = (HandItem)AddByName(hand, typeof(HandItem), HandItemType(name));
@@ -95,7 +97,20 @@ public static class GameAssets
         if (name == "Item_Rebar") item.itemTags.Add("rebar");
         if (name == "Item_GrapplePiton") item.itemTags.Add("piton");
         if (name == "Item_Handgun") { item.itemTags.Add("gun"); item.itemTags.Add("firearm"); item.data.Add(new Item.ItemData { type = "ammo", data = "6" }); }
-        if (name == "Item_Artifact_EVAGlove") item.itemTags.Add("artifact");
+        if (name == "Item_Artifact_EVAGlove")
+        {
+            item.itemTags.Add("artifact");
+            // The glove grabs and climbs: its hand item carries a grab module; its hand art is three frames of one sheet.
+            hi.interactionModules.Add(new Item_InteractionModule_Passthrough
+                { interactorName = "Grab", interactionTag = "Handhold", interactionType = ENT_Player.InteractType.GRAB });
+            var sheet = new Texture2D(96, 32) { name = "Item_Hands_Artifact_EVAGlove" };
+            for (int f = 1; f <= 3; f++)
+            {
+                var sp = Sprite.Create(sheet, new Rect((f - 1) * 32, 0, 32, 32), new Vector2(0.5f, 0.5f));
+                sp.name = "EVA_gloveV2_" + f;
+                if (f == 1) item.normalSprite = sp;
+            }
+        }
         io.itemData = item;
         return go;
     }
@@ -166,6 +181,17 @@ public static class GameAssets
                              "Prop_VendingMachine", "Prop_VendingMachine.01", "Roach_Spawner", "Roach_Spawner.01" })
                     Path(level, "Entities/" + n, new Vector3(-4, 0, 0));
                 var bottom = Path(level, "Doors/SiloDoor (2)", new Vector3(0, 0, 0)).gameObject;
+                // The hatch's door animates open and shut (its clips: open, close).
+                var leaf = Child(bottom, "Door_Leaf", Vector3.zero).gameObject;
+                leaf.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "SiloDoor_Leaf" };
+                leaf.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MAT_SiloDoor" };
+                leaf.AddComponent<BoxCollider>().size = new Vector3(8, 0.3f, 8);
+                var anim = leaf.AddComponent<Animator>();
+                anim.runtimeAnimatorController = new RuntimeAnimatorController
+                {
+                    name = "SiloDoor_Controller",
+                    m_Clips = new[] { new AnimationClip { name = "SiloDoor_Open", length = 1.5f }, new AnimationClip { name = "SiloDoor_Close", length = 1.5f } },
+                };
                 Child(bottom, "FailuretoAscendTrigger", Vector3.zero).gameObject.AddComponent<BoxCollider>().isTrigger = true;
                 Child(bottom, "Close Trigger", Vector3.zero).gameObject.AddComponent<BoxCollider>().isTrigger = true;
                 Path(level, "Entities/UPG_EquipmentLocker", new Vector3(-4, 0, 2)).gameObject.AddComponent<ENV_EquipmentLocker>();

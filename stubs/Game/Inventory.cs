@@ -114,7 +114,12 @@ public class Inventory : MonoBehaviour
         itemHands[id].currentItem = i;
         itemHands[id].hand = playerHand;
         var hi = i.GetHandItem();
-        if (hi != null) hi.Initialize(i, playerHand);
+        if (hi != null)
+        {
+            var holder = playerHand.GetPlayer() != null ? playerHand.GetPlayer().camTransform : null;
+            if (holder != null) hi.transform.SetParent(holder, false);
+            hi.Initialize(i, playerHand);
+        }
         CalculateEncumberance(false);
     }
 

@@ -24,8 +24,8 @@ public class Item
     public Item_Object itemAsset;
     public HandItem handItemAsset;
     private float currentWeightMult = 1f;
-    private Item_Object dropObject;
-    private HandItem handItem;
+    [NonSerialized] private Item_Object dropObject;
+    [NonSerialized] private HandItem handItem;
 
     public bool HasTag(string tag) => tag != null && (itemTag == tag || (itemTags != null && itemTags.Contains(tag)));
 

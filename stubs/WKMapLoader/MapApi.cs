@@ -11,7 +11,7 @@
 //   Rotation and scale may be left out (0 0 0 and 1). Numbers use "." as the decimal point.
 // Blank lines and lines starting with "#" are skipped.
 //
-// Loading map NAME: the game is started (if it is not yet) in a gamemode named WKMap_NAME, each part becomes a
+// Loading map NAME: a game is started (GameHost.StartGame) in a gamemode named WKMap_NAME, each part becomes a
 // GameObject under a root "WKMap_NAME", each registered tag handler is called with every part that carries
 // its tag, and MapReset is raised on the next frame (once the new objects have started). When the game
 // reloads its scene (SceneManager.sceneLoaded, any scene but the main menu), the map is built and reset again.

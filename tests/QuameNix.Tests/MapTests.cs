@@ -42,6 +42,20 @@ namespace QuameNix.Tests
         }
 
         [Fact]
+        public void RestartBuildsTheMapAgain()
+        {
+            Boot.Fresh();
+            int resets = 0;
+            MapApi.MapReset += () => resets++;
+            var lobby = MapApi.Parts[0].GameObject;
+            CL_GameManager.gMan.RestartScene();
+            Host.Frames(2);
+            Assert.Equal(1, resets);
+            Assert.True(lobby == null);
+            Assert.True(MapApi.Parts[0].GameObject != null);
+        }
+
+        [Fact]
         public void MapCommandAnswers()
         {
             Boot.Fresh();
