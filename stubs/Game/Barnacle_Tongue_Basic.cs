@@ -92,8 +92,9 @@ public class Barnacle_Tongue_Basic : Barnacle_Tongue_Core
         {
             case TongueState.Idle:
                 if (retractTime > 0f) { retractTime -= dt; break; }
+                // The pause after a retract is over: the tongue is home (Aiming), looking for something to reach for.
+                state = TongueState.Aiming; aimTimer = 0.3f;
                 FindTarget();
-                if (targetFound) { state = TongueState.Aiming; aimTimer = 0.3f; }
                 break;
             case TongueState.Aiming:
                 aimTimer -= dt;

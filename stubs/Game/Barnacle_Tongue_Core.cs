@@ -4,11 +4,11 @@ using System;
 [Serializable]
 public class Barnacle_Tongue_Core
 {
-    // The state names differ between callers; the aliases name the same states.
+    // The state names differ between callers; the aliases name the same states (DORMANT: home, ready to reach).
     public enum TongueState
     {
         Idle = 0, Aiming = 1, Reaching = 2, Reeling = 3, Retracting = 4, Pulling = 5,
-        DORMANT = Idle, ACTIVE = Reaching, RETRACTING = Retracting,
+        DORMANT = Aiming, ACTIVE = Reaching, RETRACTING = Retracting,
         Shooting = Reaching, Retracted = Idle
     }
 }

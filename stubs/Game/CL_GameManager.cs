@@ -68,7 +68,8 @@ public class CL_GameManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void GrabSavedRoaches()
     {
-        if (gMan != null) gMan.roaches = savedRoaches;
+        // An Iron Knuckle game starts with none: nothing carries over.
+        if (gMan != null) gMan.roaches = IsIronKnuckle() ? 0 : savedRoaches;
     }
 
     public void ResetPlayerDistanceCheckPosition(Vector3 position, float distance, float height, float multiplier, float best)

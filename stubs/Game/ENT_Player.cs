@@ -75,7 +75,7 @@ public class ENT_Player : GameEntity
         public bool HasPerk(string id) => perks.Contains(id);
 
         public Item[] ProcessWipeInventory(ENT_Player player, Item[] items, CL_SaveManager.SaveState.SaveType type, bool keepTools)
-            => items.Where(i => i != null && (i.HasTag("required") || (keepTools && i.HasTag("hammer")) || i.HasTag("arena_keep"))).ToArray();
+            => items.Where(i => i != null && (i.HasTag("required") || (keepTools && i.HasTag("hammer")) || i.HasTag("savewithdisk"))).ToArray();
 
         public void LoadDataIntoPlayer(ENT_Player player, bool loadInventory, bool loadPosition, bool loadPerks, string source)
         {

@@ -25,7 +25,7 @@ public static class GameAssets
 
     static WKAssetDatabase database;
 
-    /// <summary>Drops every built prefab (for a fresh boot).</summary>
+    /// <summary>Drops every built prefab (GameHost.Reset keeps them: they survive EngineHost.Reset as assets).</summary>
     public static void Reset() { database = null; levels.Clear(); globalFacility = null; facilityWindow = null; }
 
     static Type Find(string name) => string.IsNullOrEmpty(name) ? null : typeof(GameAssets).Assembly.GetType(name);
@@ -60,6 +60,12 @@ public static class GameAssets
         ge.entityPrefabID = name;
         ge.health = ge.maxHealth = name.Contains("Roach") ? 1f : 10f;
         go.AddComponent<Damageable>();
+        // A coin roach (gold, platinum, ruby) is also an item to carry: its item object, named like the creature.
+        if (name.StartsWith("Denizen_Roach_"))
+        {
+            var coin = Child(go, "Item", Vector3.zero).gameObject.AddComponent<Item_Object>();
+            coin.itemData = new Item { prefabName = name, itemName = name.Replace("Denizen_", "").Replace('_', ' '), itemTag = "roach", itemAsset = coin };
+        }
         return go;
     }
 
@@ -84,6 +90,21 @@ public static class GameAssets
         var io = go.AddComponent<Item_Object>();
         var hand = Blank(name + "_Hand");
         var hi = (HandItem)AddByName(hand, typeof(HandItem), HandItemType(name));
+        // Every hand item animates and plays its sounds (its animator and sound groups).
+        hand.AddComponent<Animator>();
+        hand.AddComponent<UT_AudioClipHandler>();
+        if (hi is HandItem_Shoot_Grapple grapple)
+        {
+            // Its piton on a wire: the hook's mesh (the wire drawn back to the gun) and the handle to hold.
+            var piton = Blank(name + "_Projectile");
+            piton.AddComponent<SphereCollider>();
+            var pg = piton.AddComponent<Projectile_Grapple>();
+            pg.hookMesh = Child(piton, "Hook", Vector3.zero).gameObject;
+            pg.hookMesh.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Grapple_Hook" };
+            pg.hookMesh.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "MAT_Grapple_Wire" };
+            pg.hookHandleObject = Child(piton, "Handle", Vector3.zero).gameObject;
+            grapple.projectile = piton;
+        }
         var item = new Item
         {
             prefabName = name,
@@ -111,6 +132,15 @@ public static class GameAssets
                 if (f == 1) item.normalSprite = sp;
             }
         }
+        // The hand item's look: its sway, the item's art ("Sprite") with the player's hand over it ("Hand", its "Fingers").
+        hand.AddComponent<ViewSway>();
+        var art = Child(hand, "Sprite", Vector3.zero).gameObject;
+        var artRenderer = art.AddComponent<SpriteRenderer>();
+        artRenderer.sprite = item.normalSprite;
+        artRenderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "MAT_" + name + "_Hand" };
+        var palm = Child(art, "Hand", Vector3.zero).gameObject;
+        palm.AddComponent<Hand_SpriteController>().spriteRenderer = palm.AddComponent<SpriteRenderer>();
+        Child(palm, "Fingers", Vector3.zero).gameObject.AddComponent<SpriteRenderer>();
         io.itemData = item;
         return go;
     }
@@ -141,6 +171,12 @@ public static class GameAssets
             ("Ledge", new Vector3(-8f, len / 2, 0), new Vector3(4, 0.5f, 20)),
         })
             Child(walls, n, pos).gameObject.AddComponent<BoxCollider>().size = size;
+        // The floor and walls are drawn: a box mesh each, the size of its collider.
+        foreach (var box in go.GetComponentsInChildren<BoxCollider>(true))
+        {
+            box.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Level_Box", bounds = new Bounds(box.center, box.size) };
+            box.gameObject.AddComponent<MeshRenderer>();
+        }
         LevelContent(go, h.id);
         typeof(M_Level).GetField("currentBoundsLocal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             ?.SetValue(lv, new Bounds(new Vector3(0, len / 2, 0), new Vector3(20, len, 20)));
@@ -207,6 +243,9 @@ public static class GameAssets
                 break;
             case "Campaign_Interlude_Silo_To_Pipeworks_01":
                 Console(level, "Entities/Props/Prop_UpgradeConsole_Main", new Vector3(2, 0, 2), "DISK_Desktop_Station", StationFiles("Facility_Silos"), "");
+                // The Silos boss room's equipment locker (WeaponLockers stocks it).
+                Path(level, "Entities/UPG_EquipmentLocker", new Vector3(-4, 0, 2)).gameObject.AddComponent<ENV_EquipmentLocker>();
+                SiloShaft(level);
                 break;
             case "M1_Silos_SafeArea_01":
                 Console(level, "Entities (1)/Prop_UpgradeConsole_Experimental", new Vector3(2, 0, 2), "DISK_Desktop_Experimental", Playground(), "");
@@ -217,7 +256,57 @@ public static class GameAssets
             case "Training_Level_01":
                 ButtonStand(level);
                 break;
+            case "Campaign_Interlude_Pipeworks_To_Habitation_01":
+                Well(level);
+                break;
+            case "Campaign_Interlude_Abyss_To_Nest_01_SafeArea":
+                // The valve wheel the finale copies: a hand wheel (a held lever) on its stand.
+                var valve = Path(level, "DoorProps/Valve_01", new Vector3(3, 1.4f, 3));
+                Child(valve.gameObject, "Prop_Valve_Handwheel_01", new Vector3(0, 0, 0.1f)).gameObject.AddComponent<CL_HoldLever>();
+                break;
         }
+    }
+
+    /// <summary>The finale's well: a wide floor walled round 40 m out from its middle (0, 0, -78.56), and the
+    /// tether elevator in it: a car moved along a path of six points from the bottom (0 m) to the top (128 m), with its button.</summary>
+    static void Well(GameObject level)
+    {
+        var middle = new Vector3(0, 0, -78.56f);
+        var well = Child(level, "Well", middle).gameObject;
+        foreach (var (n, pos, size) in new[]
+        {
+            ("Well_Floor", new Vector3(0, -0.25f, 0), new Vector3(100, 0.5f, 100)),
+            ("Well_Wall_E", new Vector3(40, 10, 0), new Vector3(1, 20, 80)), ("Well_Wall_W", new Vector3(-40, 10, 0), new Vector3(1, 20, 80)),
+            ("Well_Wall_N", new Vector3(0, 10, 40), new Vector3(80, 20, 1)), ("Well_Wall_S", new Vector3(0, 10, -40), new Vector3(80, 20, 1)),
+        })
+            Child(well, n, pos).gameObject.AddComponent<BoxCollider>().size = size;
+        var root = Child(level, "Tether_Elevator", middle).gameObject;
+        var mover = root.AddComponent<UT_PathMover>();
+        mover.moveObject = Child(root, "Dragger", Vector3.zero);
+        Child(root, "Cable", Vector3.zero);
+        Child(root, "Prop_Button_04", new Vector3(1, 1.2f, 0)).gameObject.AddComponent<CL_Button>();
+        var path = Child(level, "Tether_Elevator_Path", middle).gameObject;
+        foreach (var y in new[] { 0f, 30f, 60.9f, 90f, 127.5f, 128f })
+            mover.pathPoints.Add(new UT_PathMover.PathPoint { node = Child(path, "Point_" + y, new Vector3(0, y, 0)) });
+    }
+
+    /// <summary>The silo boss room's shape (what the boss room command measures): a ceiling at 18 m with a 6 m hole,
+    /// the silo door over it, a shaft from the hole down to 13 m, and a 3 m walkway round the walls at 4 m.</summary>
+    static void SiloShaft(GameObject level)
+    {
+        var s = Child(level, "Silo", Vector3.zero).gameObject;
+        foreach (var (pos, size) in new[]
+        {
+            (new Vector3(0, 17.75f, 6.75f), new Vector3(21, 0.5f, 7.5f)), (new Vector3(0, 17.75f, -6.75f), new Vector3(21, 0.5f, 7.5f)),
+            (new Vector3(6.75f, 17.75f, 0), new Vector3(7.5f, 0.5f, 6)), (new Vector3(-6.75f, 17.75f, 0), new Vector3(7.5f, 0.5f, 6)),
+            (new Vector3(0, 15.5f, 3.25f), new Vector3(7, 5, 0.5f)), (new Vector3(0, 15.5f, -3.25f), new Vector3(7, 5, 0.5f)),
+            (new Vector3(3.25f, 15.5f, 0), new Vector3(0.5f, 5, 7)), (new Vector3(-3.25f, 15.5f, 0), new Vector3(0.5f, 5, 7)),
+            (new Vector3(0, 4, 8.5f), new Vector3(20, 0.3f, 3)), (new Vector3(0, 4, -8.5f), new Vector3(20, 0.3f, 3)),
+            (new Vector3(8.5f, 4, 0), new Vector3(3, 0.3f, 14)), (new Vector3(-8.5f, 4, 0), new Vector3(3, 0.3f, 14)),
+        })
+            Child(s, "Silo_Part", pos).gameObject.AddComponent<BoxCollider>().size = size;
+        var door = Path(level, "Doors/SiloDoor (2)", new Vector3(0, 18, 0)).gameObject;
+        door.AddComponent<BoxCollider>().size = new Vector3(6, 0.3f, 6);
     }
 
     /// <summary>A computer console: the interface with its disk, a screen running its OS, a lever, hand and player spots.</summary>
@@ -419,6 +508,14 @@ public static class GameAssets
     public static WKAssetDatabase BaseDatabase()
     {
         if (database != null) return database;
+        // Built once a process: what is made here is an asset that survives EngineHost.Reset (a host booting again).
+        EngineHost.MakingAssets = true;
+        try { return database = BuildDatabase(); }
+        finally { EngineHost.MakingAssets = false; }
+    }
+
+    static WKAssetDatabase BuildDatabase()
+    {
         levels.Clear();
         var db = ScriptableObject.CreateInstance<WKAssetDatabase>();
         db.name = db.id = "base";
@@ -515,7 +612,6 @@ public static class GameAssets
             db.facilityAssets.Add(f);
         }
 
-        database = db;
         return db;
     }
 

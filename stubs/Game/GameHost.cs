@@ -167,8 +167,9 @@ public static class GameHost
         GameEntity.entities.Clear();
         StatManager.saveData = null;
         CL_AssetManager.ResetAll();
-        GameAssets.Reset();
+        // The game's own assets (GameAssets) stay: the same objects from one boot to the next, as the plugin caches them.
         CL_UIManager.instance = null;
         CL_SaveManager.ResetAll();
+        InputManager.ClearAll();
     }
 }

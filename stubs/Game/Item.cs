@@ -83,5 +83,12 @@ public class Item
         if (destroyObjects && dropObject != null) UnityEngine.Object.Destroy(dropObject.gameObject);
         dropObject = null;
         ClearHandItem();
+        // A destroyed item is gone from the inventory too: hands, bag, pockets and pouches.
+        var inv = Inventory.instance;
+        if (inv == null) return;
+        foreach (var h in inv.itemHands) if (h.currentItem == this) h.currentItem = null;
+        inv.bagItems.Remove(this);
+        foreach (var p in inv.pockets) if (p != null) p.pouch.pouchItems.Remove(this);
+        foreach (var p in inv.extraPouches) p.pouchItems.Remove(this);
     }
 }

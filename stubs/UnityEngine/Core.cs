@@ -43,7 +43,9 @@ namespace UnityEngine
         }
         internal static void Reset()
         {
-            time = 0; unscaledTime = 0; realtimeSinceStartup = 0; fixedTime = 0; frameCount = 0; s_LevelLoadTime = 0;
+            // The clocks run on, as the engine's do for the life of the process: a part's "next time" from
+            // an earlier boot must not hold it back after a re-boot.
+            s_LevelLoadTime = time;
             s_DeltaTime = 0.02f; unscaledDeltaTime = 0.02f; timeScale = 1f; fixedDeltaTime = 0.02f;
         }
     }

@@ -139,7 +139,9 @@ namespace UnityEngine
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, Texture image) { }
         public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        // Host-facing (not engine API): the text of every label drawn, for a host to read; nothing is rendered.
+        public static readonly System.Collections.Generic.List<string> DrawnLabels = new System.Collections.Generic.List<string>();
+        public static void Label(Rect position, string text, GUIStyle style) { if (DrawnLabels.Count < 10000) DrawnLabels.Add(text); }
         public static void Label(Rect position, Texture image, GUIStyle style) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
         public static void Box(Rect position, string text) { }

@@ -26,7 +26,17 @@ namespace UnityEngine
 
         // ---- registry ----
         internal static readonly List<Collider> s_Colliders = new List<Collider>();
-        internal static void Register(Object o) { s_All.Add(o); if (o is Collider c) s_Colliders.Add(c); }
+        internal static void Register(Object o) { s_All.Add(o); if (o is Collider c) s_Colliders.Add(c); if (s_MakingAssets) s_Assets.Add(o); }
+        internal static bool s_MakingAssets;
+        static readonly HashSet<Object> s_Assets = new HashSet<Object>();
+        // Spared by Reset: a live asset, or a GameObject/component under a prefab root.
+        static bool Spared(Object o)
+        {
+            if (o.m_Destroyed) return false;
+            if (s_Assets.Contains(o)) return true;
+            GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
+            return (object)go != null && go.m_Transform.root.m_GameObject.m_IsPrefab;
+        }
         static void Unregister(Object o)
         {
             o.m_Destroyed = true;
@@ -413,9 +423,12 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            foreach (var t in s_Roots.ToArray()) if (!t.m_Destroyed) DestroyGameObject(t.m_GameObject, true);
-            foreach (var o in s_All.ToArray()) o.m_Destroyed = true;
-            s_All.Clear(); s_Colliders.Clear(); s_Roots.Clear(); s_Behaviours.Clear(); s_Coroutines.Clear();
+            foreach (var t in s_Roots.ToArray()) if (!t.m_Destroyed && !t.m_GameObject.m_IsPrefab) DestroyGameObject(t.m_GameObject, true);
+            var kept = new HashSet<Object>(s_All.Where(Spared));
+            foreach (var o in s_All.ToArray()) if (!kept.Contains(o)) o.m_Destroyed = true;
+            s_All.RemoveAll(o => !kept.Contains(o)); s_Colliders.RemoveAll(o => !kept.Contains(o)); s_Roots.RemoveAll(o => !kept.Contains(o));
+            s_Behaviours.RemoveAll(o => !kept.Contains(o)); s_Assets.RemoveWhere(o => !kept.Contains(o)); s_Coroutines.Clear();
+            s_MakingAssets = false;
             s_PendingDestroy.Clear(); s_TimedDestroy.Clear();
             s_Sorted = null; s_SortDirty = true; s_DeadCount = 0;
             Time.Reset();
