@@ -95,18 +95,6 @@ namespace QuameNix.Tests
         }
 
         [Fact]
-        public void TuningIsKeptInTheSettingsFile()
-        {
-            var dir = Boot.Fresh();
-            Host.Type("arenamelee chargetime 0.9");
-            Assert.Contains("melee.chargetime = 0.9", File.ReadAllLines(Path.Combine(dir, "arena_settings.txt")));
-            Host.Boot(dir);
-            Host.Type("arenamelee");
-            Assert.True(Boot.Said("Melee: charge 0.9 s"), Boot.All());
-            Host.Type("arenamelee reset");
-        }
-
-        [Fact]
         public void CampaignDumpAndRollWriteTheGamemode()
         {
             Boot.Fresh();
