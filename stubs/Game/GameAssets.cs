@@ -230,7 +230,6 @@ public static class GameAssets
                 };
                 Child(bottom, "FailuretoAscendTrigger", Vector3.zero).gameObject.AddComponent<BoxCollider>().isTrigger = true;
                 Child(bottom, "Close Trigger", Vector3.zero).gameObject.AddComponent<BoxCollider>().isTrigger = true;
-                Path(level, "Entities/UPG_EquipmentLocker", new Vector3(-4, 0, 2)).gameObject.AddComponent<ENV_EquipmentLocker>();
                 break;
             case "MX_Playground":
                 Console(level, "New Stuff/Testing/Prop_UpgradeConsole_ScreenAndDisk", new Vector3(2, 0, 2), "DISK_Desktop_Playground", Playground(), "");
