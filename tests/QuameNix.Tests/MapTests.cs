@@ -21,8 +21,15 @@ namespace QuameNix.Tests
         public void MapCommandAnswers()
         {
             Boot.Fresh();
-            Host.Type("roomlabels");
-            Assert.True(Boot.Said("[Say] "), Boot.All());
+            // Labelled where the player stands (the one level loaded), the list holds it.
+            Host.Type("loadlevels M1_Silos_Storage_15");
+            Host.Type("roomlabel small");
+            try
+            {
+                Host.Type("roomlabels");
+                Assert.Contains("M1_Silos_Storage_15: Small (1 wave)", Host.Lines.Last().Replace("[Say] ", "").Split('\n'));
+            }
+            finally { Host.Type("roomlabel none"); }
         }
     }
 }

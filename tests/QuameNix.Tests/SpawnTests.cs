@@ -57,7 +57,7 @@ namespace QuameNix.Tests
             foreach (var said in new[] { "Copper Hopper is here.", "Split the ball!", "Crack the ball!", "Spawned 1 Denizen_Hopper_Ball" })
                 Assert.True(Boot.Said(said), said + "\n" + Boot.All());
             // What isn't ours goes on to the game's own handler.
-            Assert.True(Boot.Said("Spawned 1 Denizen_Hopper"));
+            Assert.Contains("[Console] Spawned 1 Denizen_Hopper", Host.Lines);
         }
 
         [Fact]

@@ -278,6 +278,29 @@ namespace QuameNix.Tests
         }
 
         [Fact]
+        public void TiredShieldRecoversItsGripAndGuardsAgain()
+        {
+            Boot.Fresh();
+            Host.Type("arenashield reset");
+            Host.Type("arenaitem shield");
+            var e = Hopper(2f);
+            // Raised, the grip falls 0.25 a second: tired below 0.3, after about 3 s.
+            InputManager.SetButton("Fire1", true);
+            Host.Frames(200);
+            Assert.True(Boot.Said("Shield: tired, it drops"), Boot.All());
+            InputManager.SetButton("Fire1", false);
+            Host.Frames(180);
+            int tired = Host.Lines.Count(l => l.Contains("Shield: tired"));
+            InputManager.SetButton("Fire1", true);
+            Host.Frames(30);
+            Assert.False(Player.Damage(Hit(1f, e)));
+            InputManager.SetButton("Fire1", false);
+            Assert.Equal(100f, Player.health, 3);
+            Assert.Equal(tired, Host.Lines.Count(l => l.Contains("Shield: tired")));
+            Host.Type("arenashield reset");
+        }
+
+        [Fact]
         public void ShieldEatsWhatIsPlacedOnItInTheInventory()
         {
             Boot.Fresh();
