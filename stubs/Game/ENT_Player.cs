@@ -38,8 +38,6 @@ public class ENT_Player : GameEntity
         public Sprite GetPoseSprite(string pose) => sprite;
         public void SetGripStrength(float g) { gripStrength = Mathf.Clamp(g, 0f, maxGrip); }
         public float GetGripStrength() => gripStrength;
-        /// <summary>Each frame the hand regains grip at the given rate per second, up to its maximum.</summary>
-        internal void RegainGrip(float perSecond) { gripStrength = Mathf.Min(maxGrip, gripStrength + perSecond * Time.deltaTime); }
         public float GetGripStrengthPercent() => maxGrip <= 0 ? 0 : gripStrength / maxGrip;
         public void ShakeHand(float amount) { }
         public void HideInteractionSprite() { }
@@ -147,8 +145,8 @@ public class ENT_Player : GameEntity
     {
         if (dead) return;
         for (int h = 0; h < hands.Length; h++) GrabPropUpdate(h);
-        // Grip comes back each second: 0.9 on the ground, 0.75 in the air.
-        foreach (var h in hands) h.RegainGrip(IsGrounded(false) ? 0.9f : 0.75f);
+        // Grip comes back each second, up to the maximum: 0.9 on the ground, 0.75 in the air.
+        foreach (var h in hands) h.SetGripStrength(h.GetGripStrength() + Time.deltaTime * (IsGrounded(false) ? 0.9f : 0.75f));
         if (locked || noclip) return;
         Vector3 step = vel * Time.deltaTime;
         if (step != Vector3.zero)
