@@ -1088,7 +1088,7 @@ internal class BigBall : MonoBehaviour
         // During a siege or the wind-up the stun is the short 0.8 s. A free dash stuns 3.5 s if
         // you are within the ring. Farther out it waits long enough for a sprint back: at 40 m
         // off, 40/16 + 3 + 1.5 = 7 s.
-        var stun = !free ? SlamStun : apart > ring ? DashStun : Mathf.Max(DashStun, apart / SprintMax + 3f + DashStunAfter);
+        var stun = !free ? SlamStun : apart <= ring ? DashStun : Mathf.Max(DashStun, apart / SprintMax + 3f + DashStunAfter);
         stunUntil = Time.time + stun;
         shakeUntil = Time.time + 0.8f;
         HpBars.Stun(ent, stunUntil);
