@@ -856,7 +856,7 @@ namespace QuameNix
         // place on her, clamped.
         void LateUpdate()
         {
-            if (phase != Phase.Shake || den == null || rigid.isKinematic) return;
+            if (phase != Phase.Shake || den == null || den.dead || rigid.isKinematic) return;
             var player = ENT_Player.playerObject;
             if (player == null || player.dead) return;
 

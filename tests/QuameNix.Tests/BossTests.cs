@@ -98,10 +98,19 @@ namespace QuameNix.Tests
             Assert.Equal(65f, den.health);
             Host.Frames(2);
             Assert.Equal("Fight", m.Field("phase").GetValue().ToString());
+            var you = ENT_Player.playerObject;
+            you.hands[0].holdTarget = her.transform;     // held, she shakes you
+            Host.Frames(2);
+            Assert.Equal("Shake", m.Field("phase").GetValue().ToString());
             den.Damage(Hit(200));
             Host.Frames(1);
             Assert.True(Boot.Said("VICTORY!!"));
             Assert.True(Boot.Said("Bloodbug Mother: dead"));
+            // Dead, she no longer pulls you along.
+            you.hands[0].holdTarget = null;
+            you.Teleport(her.transform.position + Vector3.right * 6f, you.transform.rotation);
+            Host.Frames(60);
+            Assert.Equal(6f, Vector3.Distance(you.transform.position, her.transform.position), 3);
         }
 
         [Fact]
