@@ -47,7 +47,7 @@ internal static class BossRoom
     private static void Build(M_Level l)
     {
         // Removes the previous run's props so running the command again does not stack them.
-        foreach (GameObject g in made) if (g != null) Object.Destroy(g);
+        foreach (GameObject g in made) if (g != null) { g.SetActive(false); Object.Destroy(g); }
         made.Clear();
         // Brings colliders up to date with moved transforms before the raycasts below.
         Physics.SyncTransforms();

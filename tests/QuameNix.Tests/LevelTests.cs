@@ -126,6 +126,12 @@ namespace QuameNix.Tests
             Assert.Single(Ours("MotherBarnacle"));
             Assert.True(Live("Prop_Barrel_Explosive") >= 10);   // two walkways and the floor
             Assert.Equal(int.Parse(said.Groups[1].Value), Live("Prop_Barrel_Explosive"));
+            // Run again, the room is built anew in place of the first, whose props don't stand in the way.
+            var rings = Host.Lines.Last(l => l.Contains("Boss room: wall"));
+            Host.Type("bossroom");
+            Host.Frames(1);
+            Assert.Equal(2, Host.Lines.Count(l => l == rings));
+            Assert.Single(Ours("MotherBarnacle"));
         }
 
         [Fact]
