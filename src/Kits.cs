@@ -73,7 +73,8 @@ namespace QuameNix
             go.transform.localRotation = rot
                 * (Quaternion.Inverse(t.transform.root.rotation) * t.transform.rotation);
             go.AddComponent<BoxCollider>();
-            go.layer = solidLayer;
+            if (go.GetComponent<CL_Button>() == null)
+                go.layer = solidLayer;
             CopyChildren(t.transform, go.transform, solidLayer, pressLayer);
             return true;
         }
