@@ -214,6 +214,7 @@ internal static class Knuckles
                 foreach (var other in pocket.pouch.pouchItems.Where(x => x != i && Is(x)).ToList())
                 {
                     __instance.bagItems.Remove(other);
+                    pocket.pouch.pouchItems.Remove(other);
                     other.ClearDropObject();
                 }
             // Two hands, 0 and 1: the knuckles fill the other one too.

@@ -69,6 +69,10 @@ namespace QuameNix.Tests
             Inv.TryPocketItemInHand(0);
             Assert.Equal(new string[] { null, null }, Hands);
             Assert.All(Inv.pockets, p => Assert.Equal(0.5f, Inv.CalculateItemWeight(Assert.Single(p.pouch.pouchItems))));
+            // Taken out of one pocket, the pair fills both hands and leaves both pockets empty.
+            Inv.TryPocketItemInHand(0);
+            Assert.Equal(new[] { "brass_knuckles", "brass_knuckles" }, Hands);
+            Assert.All(Inv.pockets, p => Assert.Empty(p.pouch.pouchItems));
             Host.Type("clear");
             // Dropping one glove takes the other out of the hands too.
             Host.Type("arenaitem brass_knuckles");
