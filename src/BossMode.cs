@@ -547,7 +547,7 @@ namespace QuameNix
                 ballOutAt = Time.time;
             }
 
-            GameObject ball = SplitBall.SpawnDrop(ballRoom.transform);
+            GameObject ball = SplitBall.SpawnDrop(ballRoom.transform, false);
             if (ball == null)
             {
                 // Tries again every 0.25 s until 20 s after leaving the pipe.

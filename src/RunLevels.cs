@@ -832,7 +832,7 @@ namespace QuameNix
                 }
                 if (Time.time < splitNextTry) return;
                 splitNextTry = Time.time + SplitTryEvery;
-                splitFamily = SplitBall.SpawnDrop(room.level.transform);
+                splitFamily = SplitBall.SpawnDrop(room.level.transform, true);
                 if (splitFamily != null) splitTried = 0f;
                 return;
             }

@@ -87,7 +87,7 @@ namespace QuameNix
             MapApi.Say(splits ? "Split the ball!" : "Crack the ball!");
         }
 
-        public static GameObject SpawnDrop(Transform parent)
+        public static GameObject SpawnDrop(Transform parent, bool splits)
         {
             if (!DropSpot(out var at)) { return null; }
             // Scaled the way the visual is nudged: the whole thing comes down from above the spot.
@@ -96,6 +96,7 @@ namespace QuameNix
             if (go == null) { return null; }
             var family = new GameObject("arena_split_ball_family").AddComponent<Family>();
             family.quiet = true;                       // no VICTORY text for the drop
+            family.splits = splits;
             var ball = Setup(go, 0, family);
             HpBars.Track(ball.ent, Gens[0].size.id.ToUpperInvariant() + " Hopper Ball", true, Gens[0].size.color);
             BigBall.Attach(go).DropIn();

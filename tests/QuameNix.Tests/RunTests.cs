@@ -146,7 +146,17 @@ namespace QuameNix.Tests
                 Assert.True(Boot.Said("Run: silos plan: Transition_Silo_To_Pipeworks_01 (PipeLink)"), Boot.All());
                 Enter(Rooms()[0]);
                 Assert.True(Boot.Said("[Title] Pipeworks"));
-                for (int i = 0; i < 2; i++) { Host.Type("nextboss"); Host.Frames(200); }
+                Host.Type("nextboss");
+                Host.Frames(200);
+                // The Waste room's ball drops in once you are out of the pipe, and it splits.
+                Player.transform.position += Player.transform.forward * 3f;
+                Host.Frames(30);
+                Assert.True(Boot.Said("Split ball: drops in"), Boot.All());
+                GameEntity.entities.Single(e => e != null && e.name == "6XL Hopper Ball").Kill("");
+                Host.Frames(2);
+                Assert.True(Boot.Said("Split ball: 6xl dead, 2 balls"), Boot.All());
+                Host.Type("nextboss");
+                Host.Frames(200);
                 Assert.True(Boot.Said("PipeFinal: wheel 4 at"), Boot.All());
                 // Near the top the run is extended by the next region's levels.
                 Assert.True(Boot.Said("Run: next from the campaign, Region_Habitation_Campaign"));
