@@ -14,7 +14,8 @@ namespace QuameNix
         {
             if (e == null || e.dead || !HopperBall.Is(e)) { return; }
             // The component is added on the first punch and reused afterwards.
-            var m = e.GetComponent<Stagger>() ?? e.gameObject.AddComponent<Stagger>();
+            var m = e.GetComponent<Stagger>();
+            if (m == null) { m = e.gameObject.AddComponent<Stagger>(); }
             m.lastPunch = Time.time;
         }
 
