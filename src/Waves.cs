@@ -1100,9 +1100,9 @@ internal static class Waves
                     // rigidbodies and mobs are skipped
                     if (h.rigidbody != null || h.collider.GetComponentInParent<GameEntity>() != null) continue;
                     // nearest solid hit: a backface means the line leaves a surface from inside, which does not shut it
-                    if (Vector3.Dot(h.normal, way) <= 0f) break;
+                    if (Vector3.Dot(h.normal, way) >= 0f) break;
                     // A line counts as shut only when its nearest solid hit has a normal pointing
-                    // along the line, a face turned away from the spot; a face turned towards the
+                    // against the line, a face turned towards the spot; a face turned away from the
                     // spot ends the line without counting.
                     shut++;
                     break;
