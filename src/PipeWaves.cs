@@ -5,13 +5,13 @@ using UnityEngine;
 
 namespace QuameNix;
 
-/// Pipeworks for the gauntlet (finding #52). Sewers never did the C6 start:
+/// Pipeworks for the gauntlet. Sewers never did the C6 start:
 /// room 7 is Forgotten's tank, so Sewers runs M3_Sewers_Entryway ->
 /// Forgotten -> the caretaker pool, across every M3_Sewers_* module — the
-/// length `hub` is there to tame (finding #49). Pipeworks is too stubby for
+/// length `hub` is there to tame. Pipeworks is too stubby for
 /// that either: three small modules plus M2_Pipeworks_Waste are the whole
 /// region, so the gauntlet draws LIVE levels (C3_Fallback_Level is ours
-/// alone as of #52) — Pipeworks, the link on to Habitation, and one
+/// alone) — Pipeworks, the link on to Habitation, and one
 /// Habitation shaft so even the forced 3-deep run is Pipeworks ->
 /// Habitation.
 internal static class PipeWaves
@@ -29,7 +29,7 @@ internal static class PipeWaves
     private const int RebarCount = 2;
     private const string RebarItem = "Item_Rebar";
 
-    // ---- the Engraved Door (finding #53) ------------------------------
+    // ---- the Engraved Door --------------------------------------------
     // ML_Pipeworks puts an `Engraved Door` NEXT to each of its four exits
     // and one by the puzzle shaft's far end; its hint ("the engravings
     // there are how to turn the key")/read leads to `denizens` — Of All
@@ -94,8 +94,8 @@ internal static class PipeWaves
         [G(2, "hopper_ball", "s"), G(2, "bloodbug", "m"), G(3, "gasbag_blue", "s"), Gold(1, "barnacle", "xl", LightShield)],
         [G(2, "hopper_ball", "l"), G(2, "bloodbug", "m"), Gray(1, "bloodbug", "l", LightShield), G(1, "gasbag_blue", "m")],
 
-        [G(1, "hopper_ball", "3xl"), G(3, "hopper_ball", "s"), G(3, "gasbag_blue", "m"), Gray(1, "barnacle", "l", 6f)],
-        [G(1, "hopper_ball", "6xl"), G(2, "bloodbug", "m"), G(3, "gasbag_blue", "m"), Gold(1, "barnacle", "xl", 6f), Gray(1, "barnacle", "l", 6f)],
+        [G(1, "hopper_ball", "3xl"), G(3, "hopper_ball", "s"), G(3, "gasbag_blue", "m"), Gray(1, "barnacle", "l", Shield)],
+        [G(1, "hopper_ball", "6xl"), G(2, "bloodbug", "m"), G(3, "gasbag_blue", "m"), Gold(1, "barnacle", "xl", Shield), Gray(1, "barnacle", "l", Shield)],
     ];
 
     /// The rooms the Engraved Door goes in, outdoors in `Start`: room 2
@@ -329,7 +329,7 @@ internal static class PipeWaves
             Add(w, Kind.Small);
         Add(Pick(ExitLevels, 1).First(), Kind.Exit);
 
-        // Finding #52: Sewers' M3_Sewers_* are all needs_forgotten_running;
+        // Sewers' M3_Sewers_* are all needs_forgotten_running;
         // the live end of this gauntlet is the entryway module, through the
         // link on Entryway's recursive path ("the…over here!"), to a
         // Habitation shaft. First matching holder wins, as everywhere else.
@@ -364,7 +364,7 @@ internal static class PipeWaves
     public static M_Level.LevelAssetHolder WasteHolder(M_Region region)
         => Find(region, WasteLevel).holder;
 
-    // findings #21/#28: holders live in regionAssets' subregion groups. M2_Pipeworks
+    // Holders live in regionAssets' subregion groups. M2_Pipeworks
     // is a single subregion (Region_Pipeworks_Campaign_WASTE) with start, waste,
     // heat, organ, organism, puzzle, exits and the Waste->Habitation link.
     private static (M_Level.LevelAssetHolder holder, M_Subregion subregion) Find(M_Region region, string id)
