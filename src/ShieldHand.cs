@@ -102,7 +102,7 @@ internal class ShieldHand :
             Object.DestroyImmediate(old);
         }
         if (asset.GetComponent<HandItem>() != null) {
-            ArenaPlugin.Log.LogWarning((object)"Shield: the hammer's hand item wouldn't come off");
+            ArenaPlugin.Log.LogWarning("Shield: the hammer's hand item wouldn't come off");
         }
         ShieldHand shield = asset.AddComponent<ShieldHand>();
         shield.anim = asset.GetComponent<Animator>();
@@ -179,7 +179,7 @@ internal class ShieldHand :
         if (Shield.DebugOn) {
             ShowBox(true);
         }
-        ArenaPlugin.Log.LogInfo((object)string.Format("Shield: in hand {0}, sprite {1}, fist {2}, fingers {3}, material {4}", h.id, body != null ? body.name : "none", fist != null ? fist.name : "none", fingers != null ? fingers.name : "none", mat?.shader?.name));
+        ArenaPlugin.Log.LogInfo(string.Format("Shield: in hand {0}, sprite {1}, fist {2}, fingers {3}, material {4}", h.id, body != null ? body.name : "none", fist != null ? fist.name : "none", fingers != null ? fingers.name : "none", mat?.shader?.name));
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ internal class ShieldHand :
         if (parryArmed && now > parryUntil) {
             parryArmed = false;
             parryLocked = now + ParryLockout;
-            ArenaPlugin.Log.LogInfo((object)"Shield: parry missed");
+            ArenaPlugin.Log.LogInfo("Shield: parry missed");
         }
         // Only the press edge arms the parry. After a missed window, new presses are ignored for
         // ParryLockout (1 s).
@@ -246,12 +246,12 @@ internal class ShieldHand :
             tired = true;
             parryArmed = false;
             hand.ShakeHand(0.05f);
-            ArenaPlugin.Log.LogInfo((object)"Shield: tired, it drops");
+            ArenaPlugin.Log.LogInfo("Shield: tired, it drops");
         } else if (tired && hand.GetGripStrengthPercent() >= TiredRecover && !button.Pressed) {
             tired = false;
         }
         bool up = Raised || parryArmed;
-        if ((Object)(object)Sway != (Object)null) {
+        if (Sway != null) {
             // While curled (Frame not 0), the curl height wins whether raised or not. The raised
             // offset is mirrored by Side for each hand.
             Sway.targetOffset = Shield.Frame != 0 ? new Vector3(0f, Shield.CurlY, 0f) : (up ? new Vector3(0f - Side * Shield.UpX, Shield.UpY, 0f) : new Vector3(0f, Shield.LowY, 0f));
@@ -259,20 +259,20 @@ internal class ShieldHand :
             // -9, there is no drop before the first knock.
             Sway.targetOffset += Vector3.down * Mathf.SmoothStep(KnockDrop, 0f, (now - knockAt) / KnockTime);
         }
-        float swayScale = (Object)(object)Sway != (Object)null && Sway.changeInitialScale ? Sway.scale : 1f;
+        float swayScale = Sway != null && Sway.changeInitialScale ? Sway.scale : 1f;
         // Easing uses a factor of deltaTime × 14, about 0.23 per frame at 60 fps. Sway's own scale
         // is kept when it changes the initial scale.
         base.transform.localScale = Vector3.Lerp(base.transform.localScale, baseScale * swayScale * (up ? Shield.UpScale : 1f), Time.deltaTime * ScaleSpeed);
         Dress(up);
         // Dress runs first so shownTier is current when ShowCharges paints through Paint.
-        if ((Object)(object)body != (Object)null) {
+        if (body != null) {
             ShowCharges();
         }
         LogWhere(up);
     }
 
     private void Dress(bool up) {
-        if (!((Object)(object)body == (Object)null)) {
+        if (body != null) {
             // Art is rebuilt only on a tier or frame change. shownTier starting at -1 forces the
             // first build.
             if (Shield.Tier != shownTier || Shield.Frame != shownFrame) {
@@ -289,11 +289,11 @@ internal class ShieldHand :
             }
             bool clench = up && Shield.Frame == 0;
             // fistShown forces the first fist assignment even if clench matches the default.
-            if ((Object)(object)fist != (Object)null && (clench != shownClench || !fistShown)) {
+            if (fist != null && (clench != shownClench || !fistShown)) {
                 shownClench = clench;
                 fistShown = true;
                 fist.sprite = ShieldArt.Fist(clench, fingers: false);
-                if ((Object)(object)fingers != (Object)null) {
+                if (fingers != null) {
                     fingers.sprite = ShieldArt.Fist(clench, fingers: true);
                 }
             }
@@ -312,7 +312,7 @@ internal class ShieldHand :
             // pair emptying last. For example, at tier 3 and durability 4 the value is 4/2.5 = 1.6
             // minus (2 - i): pair 0 gets -0.4 and tucks in, pair 1 gets 0.6 and pair 2 gets 1.6,
             // so both stand out. At durability 1 pair 2 gets 0.4 and stands half out.
-            float charge = (float)Shield.Durability / 2.5f - (float)(Shield.Tier - 1 - i);
+            float charge = Shield.Durability / Shield.PerPair - (Shield.Tier - 1 - i);
             // A pair only opens while the shield is flat and its index is below the tier. A charge
             // of zero or less tucks it in.
             int target = ((!(flat && i < Shield.Tier) || charge <= 0f) ? LegIn : ((charge <= 0.5f) ? LegHalf : LegOut));
@@ -329,7 +329,7 @@ internal class ShieldHand :
             }
             pairs[i].enabled = flat;
             // A missing sprite also forces a redraw, which covers the first frame.
-            if (pairState[i] != previous || tierChanged || !((Object)(object)pairs[i].sprite != (Object)null)) {
+            if (pairState[i] != previous || tierChanged || pairs[i].sprite == null) {
                 pairs[i].sprite = ShieldArt.LegSprite(pairsTier, i, pairState[i]);
                 // Fully out pairs sort behind the body (0 below 1); the others sort above the
                 // fist.
@@ -353,7 +353,7 @@ internal class ShieldHand :
             whereUp = up;
             whereAt = Time.time + WhereSettle;
         }
-        if (Time.time < whereAt || (up ? whereLoggedUp : whereLoggedLow) || (Object)(object)body == (Object)null) {
+        if (Time.time < whereAt || (up ? whereLoggedUp : whereLoggedLow) || body == null) {
             return;
         }
         // The flag is set before the sprite check, so a missing sprite is not retried.
@@ -362,15 +362,14 @@ internal class ShieldHand :
         } else {
             whereLoggedLow = true;
         }
-        if ((Object)(object)body.sprite == (Object)null) {
+        if (body.sprite == null) {
             return;
         }
         Bounds bounds = body.sprite.bounds;
-        Camera[] allCameras = Camera.allCameras;
-        foreach (Camera cam in allCameras) {
+        foreach (Camera cam in Camera.allCameras) {
             // Skips cameras that don't render the body's layer. Results are viewport units, 0 to 1
             // across the screen.
-            if ((cam.cullingMask & (1 << ((Component)body).gameObject.layer)) == 0) {
+            if ((cam.cullingMask & (1 << body.gameObject.layer)) == 0) {
                 continue;
             }
             float minX = float.MaxValue;
@@ -381,14 +380,14 @@ internal class ShieldHand :
             float[] ys = new float[2] { bounds.min.y, bounds.max.y };
             foreach (float x in xs) {
                 foreach (float y in ys) {
-                    Vector3 point = cam.WorldToViewportPoint(((Component)body).transform.TransformPoint(new Vector3(x, y, 0f)));
+                    Vector3 point = cam.WorldToViewportPoint(body.transform.TransformPoint(new Vector3(x, y, 0f)));
                     minX = Mathf.Min(minX, point.x);
                     maxX = Mathf.Max(maxX, point.x);
                     minY = Mathf.Min(minY, point.y);
                     maxY = Mathf.Max(maxY, point.y);
                 }
             }
-            ArenaPlugin.Log.LogInfo((object)$"Shield: {(up ? "raised" : "lowered")}, root {base.transform.localPosition} scale {base.transform.localScale}, drawn {((Renderer)body).enabled && ((Component)body).gameObject.activeInHierarchy}, sprite {((Object)body.sprite).name}, on {((Object)cam).name} x {minX:0.00}..{maxX:0.00} y {minY:0.00}..{maxY:0.00} of the screen");
+            ArenaPlugin.Log.LogInfo($"Shield: {(up ? "raised" : "lowered")}, root {base.transform.localPosition} scale {base.transform.localScale}, drawn {body.enabled && body.gameObject.activeInHierarchy}, sprite {body.sprite.name}, on {cam.name} x {minX:0.00}..{maxX:0.00} y {minY:0.00}..{maxY:0.00} of the screen");
         }
     }
 
@@ -416,12 +415,12 @@ internal class ShieldHand :
         try {
             GetComponent<UT_AudioClipHandler>()?.GetGroup("hit")?.PlayAudioSetAtPoint("hit-metal", at);
         } catch (Exception ex) {
-            ArenaPlugin.Log.LogWarning((object)("Shield clank: " + ex.Message));
+            ArenaPlugin.Log.LogWarning("Shield clank: " + ex.Message);
         }
     }
 
     internal void Shake(float amount) {
-        if ((Object)(object)Sway != (Object)null) {
+        if (Sway != null) {
             Sway.Shake(amount);
         }
     }
@@ -431,21 +430,21 @@ internal class ShieldHand :
     }
 
     internal void ShowBox(bool on) {
-        if ((Object)(object)boxLine != (Object)null) {
-            ((Renderer)boxLine).enabled = on;
+        if (boxLine != null) {
+            boxLine.enabled = on;
         }
         // The box is built once under the player camera so it follows the view. Later calls only
         // toggle it.
-        if (!on || (Object)(object)boxLine != (Object)null || (Object)hand?.GetPlayer()?.cam == (Object)null) {
+        if (!on || boxLine != null || hand?.GetPlayer()?.cam == null) {
             return;
         }
-        GameObject val = new GameObject("arena_shield_box");
-        val.transform.SetParent(((Component)hand.GetPlayer().cam).transform, false);
-        boxLine = val.AddComponent<LineRenderer>();
+        GameObject boxObject = new GameObject("arena_shield_box");
+        boxObject.transform.SetParent(hand.GetPlayer().cam.transform, false);
+        boxLine = boxObject.AddComponent<LineRenderer>();
         boxLine.useWorldSpace = false;
         boxLine.loop = true;
         boxLine.startWidth = (boxLine.endWidth = 0.006f);
-        ((Renderer)boxLine).material = new Material(Shader.Find("Sprites/Default"));
+        boxLine.material = new Material(Shader.Find("Sprites/Default"));
         boxLine.startColor = (boxLine.endColor = Color.green);
         Vector3[] corners;
         Shield.BoxCorners(out corners);
@@ -456,8 +455,8 @@ internal class ShieldHand :
     private void OnDestroy() {
         // Undoes the registration made in Initialize.
         Shield.Hands.Remove(this);
-        if ((Object)(object)boxLine != (Object)null) {
-            Object.Destroy((Object)(object)((Component)boxLine).gameObject);
+        if (boxLine != null) {
+            Object.Destroy(boxLine.gameObject);
         }
     }
 }
@@ -471,7 +470,7 @@ internal class
     private void OnGUI() {
         if (Shield.DebugOn) {
             // Drops destroyed hands that are still listed.
-            IEnumerable<ShieldHand> hands = Shield.Hands.Where((ShieldHand h) => (Object)(object)h != (Object)null);
+            IEnumerable<ShieldHand> hands = Shield.Hands.Where(h => h != null);
             GUI.Label(new Rect(12f, 12f, 800f, 44f), Shield.Status() + "\n" + string.Join(" | ", hands.Select(Describe)));
         }
     }
