@@ -131,7 +131,7 @@ internal static class PipeFinal
     /// Not touched by Reset, so a `wheelturns` value lasts past a level reload, as its help text
     /// says.
     /// </summary>
-    private static float wheelAngle = 8000f;            // 8000 degrees a wheel, `wheelturns`
+    private static float wheelAngle = MaxAngle;         // 8000 degrees a wheel, `wheelturns`
 
     // angles around the level's middle the wheels go on (degrees, zero is +x)
     private static readonly float[] WheelAngles = { 22.5f, 112.5f, 202.5f, 292.5f };
@@ -350,7 +350,7 @@ internal static class PipeFinal
         button.activeEvent.AddListener(CarPressed);
         // A turn is 360 of the 32000 degrees of all four wheels. For a 128 m rise that is 32 m a
         // wheel and 1.44 m a turn.
-        ArenaPlugin.Log.LogInfo($"PipeFinal: elevator up {height:0.#} m, a wheel is {height / 4f:0.#} m, a turn {height * 360f / 32000f:0.##} m");
+        ArenaPlugin.Log.LogInfo($"PipeFinal: elevator up {height:0.#} m, a wheel is {height / WheelCount:0.#} m, a turn {height * 360f / 32000f:0.##} m");
     }
 
     /// The entryway's door triggers are held off until the ride passes them.
@@ -436,7 +436,7 @@ internal static class PipeFinal
         {
             // Cast down from 9 m over up to 13 m, so the floor is found anywhere from 9 m down to
             // -4 m level height.
-            if (!Physics.Raycast(level.transform.TransformPoint(new Vector3(o.x, 9f, o.y)), Vector3.down, out var g,
+            if (!Physics.Raycast(level.transform.TransformPoint(new Vector3(o.x, CallCastFrom, o.y)), Vector3.down, out var g,
                 13f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) continue;
             // A spot on a moving body is skipped, and so is one with no room for a player where
             // the sphere tests, 1 m up and 0.9 m forward.
@@ -526,7 +526,7 @@ internal static class PipeFinal
         }
         // All four or none: Begin treats anything less as failure, though the wheels that were
         // placed stay in the level.
-        return wheels.Count == 4;
+        return wheels.Count == WheelCount;
     }
 
     /// Turns a copied lever into a slow valve wheel with no snapping, reporting its spin
@@ -595,16 +595,16 @@ internal static class PipeFinal
     private static void Alert(int most)
     {
         var player = ENT_Player.playerObject;
-        var that = 0;
+        var alerted = 0;
         foreach (var e in Waves.Living.OrderBy(_ => UnityEngine.Random.value))
         {
             // Only successful alerts count toward the limit, and a failing mob is logged and
             // passed over.
-            if (that >= most) break;
-            try { if (Aggro.Alert(e, player, AlertMemory)) that++; }
+            if (alerted >= most) break;
+            try { if (Aggro.Alert(e, player, AlertMemory)) alerted++; }
             catch (Exception ex) { ArenaPlugin.Log.LogWarning($"PipeFinal: alert {e.name}: {ex.Message}"); }
         }
-        ArenaPlugin.Log.LogInfo($"PipeFinal: {that} mobs alerted");
+        ArenaPlugin.Log.LogInfo($"PipeFinal: {alerted} mobs alerted");
     }
 
     /// <summary>The wheel click three times as loud, made once (the plain click when its
@@ -679,11 +679,11 @@ internal static class PipeFinal
             var dir = level.transform.TransformDirection(new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)));
             // The cast starts 20 m out and reaches 40 m, so hits fall between 20 and 60 m from the
             // middle. The 35 m check then keeps only the outer wall.
-            if (Physics.Raycast(centre + dir * 20f, dir, out var hit, 40f,
+            if (Physics.Raycast(centre + dir * WallFrom, dir, out var hit, WallReach,
                 Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 if (hit.rigidbody != null) continue;                  // something that moves
-                if (Vector3.Distance(hit.point, centre) < 35f) continue; // too close to the middle
+                if (Vector3.Distance(hit.point, centre) < WallAtLeast) continue; // too close to the middle
                 // A dot of at least 0.7 means the face turns back toward the middle within about
                 // 45 degrees.
                 if (Vector3.Dot(hit.normal, -dir) < 0.7f) continue;       // the face it struck, not a corner running off sideways
@@ -864,14 +864,14 @@ internal static class PipeFinal
     private static float DraggerY() => level.transform.InverseTransformPoint(mover.moveObject.position).y;
 
     /// <summary>The level's own counters: the locks are overridden, the control room reached</summary>
-    private static bool LocksDone => locks == null || locks.count >= 3;
+    private static bool LocksDone => locks == null || locks.count >= LocksNeeded;
     /// <summary>
     /// A missing counter counts as done, so a level without it never holds the car.
     /// </summary>
     private static bool RoomDone => room == null || room.count >= 1;
 
     /// <summary>At a stop's node or up to BandAbove over it</summary>
-    private static bool Blocked(float y, int stop) => y >= nodeY[stop] - 0.5f && y <= nodeY[stop] + BandAbove;
+    private static bool Blocked(float y, int stop) => y >= nodeY[stop] - AtStop && y <= nodeY[stop] + BandAbove;
 
     // ----- the ride: the car goes from point to point, held at the locks and the
     // control room until their counters are done.
@@ -888,12 +888,12 @@ internal static class PipeFinal
         var y = DraggerY() + (Frozen && Lowering > 0.01f ? Sag : 0f);
         // Within 0.5 m of the last point counts as the top.
         if (y >= nodeY[nodeY.Length - 1] - 0.5f) return;             // already at the top
-        if (!LocksDone && Blocked(y, 2) || !RoomDone && Blocked(y, 4))
+        if (!LocksDone && Blocked(y, StopLocks) || !RoomDone && Blocked(y, StopRoom))
         {
             ArenaPlugin.Log.LogInfo($"PipeFinal: elevator held at {y:0.#}, override needed");
             // The lock line is chosen when that stop is the one holding the car, else the seal
             // line.
-            Announce(!LocksDone && Blocked(y, 2) ? LineLocks : LineSeal);
+            Announce(!LocksDone && Blocked(y, StopLocks) ? LineLocks : LineSeal);
             return;
         }
         Ride(y);
@@ -921,8 +921,8 @@ internal static class PipeFinal
         // point 2's height, i becomes 3.
         int i = 1;
         while (i < nodeY.Length - 1 && nodeY[i] <= y + 0.5f) i++;
-        if (LocksDone) PassThrough(2);
-        if (RoomDone) PassThrough(4);
+        if (LocksDone) PassThrough(StopLocks);
+        if (RoomDone) PassThrough(StopRoom);
         // Point 0's start event is fired for every target except points 3 and 5.
         switch (i)
         {
@@ -934,9 +934,9 @@ internal static class PipeFinal
         // Once a stop is open, the end sound of the point before it is switched off. While it is
         // still locked, its line plays on the way to it.
         if (LocksDone) Mute(mover.pathPoints[1].endEvent, "PlaySound");
-        else if (i == 2) Announce(LineLocks);
+        else if (i == StopLocks) Announce(LineLocks);
         if (RoomDone) Mute(mover.pathPoints[3].endEvent, "PlaySound");
-        else if (i == 4) Announce(LineSeal);
+        else if (i == StopRoom) Announce(LineSeal);
         // Restarts the mover's segment at its current position, so the lerp covers the true
         // distance to point i.
         var t = Traverse.Create(mover);                      // private path state: the segment to point i starts here
@@ -948,11 +948,11 @@ internal static class PipeFinal
         t.Field("segmentStartPosition").SetValue(mover.moveObject.position);
         t.Field("segmentStartRotation").SetValue(mover.moveObject.rotation);
         t.Field("currentSegmentDistance").SetValue(Vector3.Distance(mover.moveObject.position, mover.pathPoints[i].node.position));
-        if (i == 2 || i == 4)                                // turn to face the locks or the control room
+        if (i == StopLocks || i == StopRoom)                 // turn to face the locks or the control room
         {
             // At point 2 the car faces the locks only while they are still locked; otherwise it
             // faces the control room.
-            turnTo = level.transform.rotation * Quaternion.AngleAxis(i == 2 && !LocksDone ? FaceLocks : FaceRoom, Vector3.up);
+            turnTo = level.transform.rotation * Quaternion.AngleAxis(i == StopLocks && !LocksDone ? FaceLocks : FaceRoom, Vector3.up);
             turning = true;
         }
         mover.StartMove();
@@ -1024,12 +1024,11 @@ internal static class PipeFinal
         if (level == null || elevator == null || wheels.Count == 0) return false;
         // Alerts every living mob once, WaveAlertAfter seconds after a wave.
         if (alertAt >= 0f && Time.time >= alertAt) { alertAt = -1f; Alert(int.MaxValue); }     // the last wave's alert
-        float sum = spun.Sum();
         // Each wheel is a quarter of the descent, so two done wheels bring the car halfway.
-        float at = sum / 4f;
+        float at = spun.Sum() / WheelCount;
         var me = ENT_Player.playerObject;
         // The mass cap is also handed back once the player is more than 30 m up in level space.
-        if (!released && me != null && level.transform.InverseTransformPoint(me.transform.position).y > 30f)
+        if (!released && me != null && level.transform.InverseTransformPoint(me.transform.position).y > ClimbFree)
             ReleaseMass();
         if (turning && carBody != null && !Frozen)
         {
@@ -1045,10 +1044,10 @@ internal static class PipeFinal
         if (!arrived && !riding)
         {
             // the car follows the wheels, 8 m a second at most
-            shown = Mathf.MoveTowards(shown, at, 8f / Mathf.Max(height, 1f) * Time.deltaTime);
+            shown = Mathf.MoveTowards(shown, at, MaxDrop / Mathf.Max(height, 1f) * Time.deltaTime);
             elevator.localPosition = home + Vector3.up * (height * (1f - shown));
             // Only when all four wheels are done, since shown cannot otherwise reach 1.
-            if (finished >= 4 && shown >= 1f) { Arrive(); return true; }
+            if (finished >= WheelCount && shown >= 1f) { Arrive(); return true; }
         }
         // The wave clock runs only while `here` is true.
         if (!started || arrived || riding || !here) return false;
@@ -1056,7 +1055,7 @@ internal static class PipeFinal
         // nextWave starts at 0, so the first wave falls on the first counted frame. After that a
         // wave comes 120 s after the previous one, or 20 s after it once fewer than 30% of its
         // mobs are left: with 30 mobs, fewer than 9.
-        if (clock >= nextWave || Waves.Left < lastWave * 0.3f && clock >= nextWave - WaveMost + WaveLeast) NextWave();
+        if (clock >= nextWave || Waves.Left < lastWave * WaveShare && clock >= nextWave - WaveMost + WaveLeast) NextWave();
         return false;
     }
 
@@ -1144,7 +1143,7 @@ internal static class PipeFinal
             var angle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
             // The square root of an area-uniform draw spreads rays evenly over the ring from 14 to
             // 43 m, not bunched at the centre.
-            var r = Mathf.Sqrt(UnityEngine.Random.Range(14f * 14f, 43f * 43f));
+            var r = Mathf.Sqrt(UnityEngine.Random.Range(BeamIn * BeamIn, BeamOut * BeamOut));
             var p = level.transform.TransformPoint(new Vector3(Middle.x + Mathf.Cos(angle) * r, BeamFrom,
                 Middle.z + Mathf.Sin(angle) * r));
             // Cast up from 8 m for 16 m, so only hits between 22 and 23 m level height are kept
@@ -1186,11 +1185,11 @@ internal static class PipeFinal
             // The spots are 15 degrees apart, each with the same small offsets Wall tries.
             var ang = (spot * 360f / WallSpots + off) * Mathf.Deg2Rad;
             var dir = level.transform.TransformDirection(new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)));
-            if (Physics.Raycast(from + dir * 20f, dir, out var hit, 40f,
+            if (Physics.Raycast(from + dir * WallFrom, dir, out var hit, WallReach,
                 Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 && hit.rigidbody == null
                 && hit.collider.GetComponentInParent<GameEntity>() == null
-                && Vector3.Distance(hit.point, from) >= 35f) return (hit.point, hit.normal);
+                && Vector3.Distance(hit.point, from) >= WallAtLeast) return (hit.point, hit.normal);
         }
         return null;
     }
