@@ -133,7 +133,7 @@ namespace QuameNix
             var origin = transform.position;
             // Half the x scale is the shell's world radius, plus a 0.5 margin; a scale of 4 gives
             // 2.5. Only x is read.
-            float reach = transform.lossyScale.x * 0.5f + 0.5f;
+            float reach = transform.lossyScale.x * BallRadius + 0.5f;
             // Something in the way: straight up instead.
             if (Physics.Linecast(origin, origin + n * reach, -1, QueryTriggerInteraction.Ignore)) { n = Vector3.up; }
             // Without a SplitBall nothing is thrown.
@@ -281,8 +281,7 @@ namespace QuameNix
 
         static Vector3 Corner(Vector3 n, Vector3 a, Vector3 b)
         {
-            var edge = Vector3.Lerp(n, (n + a + b).normalized, Shrink);
-            return edge.normalized;
+            return Vector3.Lerp(n, (n + a + b).normalized, Shrink).normalized;
         }
 
         // One triangle of the plate, from its centre c to the edge a-b, cut into Curve rows and
@@ -371,7 +370,7 @@ namespace QuameNix
                 inSight = NothingBetween(cam.transform.position);
             }
             if (!inSight) { return; }
-            float r = transform.lossyScale.x * 0.5f;
+            float r = transform.lossyScale.x * BallRadius;
             foreach (var p in plates)
             {
                 if (p.body == null) { continue; }
