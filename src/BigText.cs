@@ -13,8 +13,7 @@ internal static class BigText
         string body = color != null ? "<color=#" + color + ">" + text + "</color>" : text;
         try
         {
-            CL_UIManager ui = CL_UIManager.instance;
-            ui?.highscoreHeader?.ShowText($"<size={size}><b>{body}</b></size>");
+            CL_UIManager.instance?.highscoreHeader?.ShowText($"<size={size}><b>{body}</b></size>");
         }
         catch (System.Exception e)
         {
