@@ -252,7 +252,7 @@ namespace QuameNix
                 var to = c.ClosestPoint(cam.position) - cam.position;
                 // Aimed means a solid collider of hers is within the weapon range plus 0.5 m and
                 // within 40 degrees of the view; a camera inside a collider counts at any angle.
-                if (to.magnitude <= range + 0.5f && (to.sqrMagnitude < 1e-4f || Vector3.Angle(cam.forward, to) < 40)) return true;
+                if (to.magnitude <= range + 0.5f && (to.sqrMagnitude < 1e-4f || Vector3.Angle(cam.forward, to) < HeldHitAngle)) return true;
             }
             return false;
         }
@@ -485,7 +485,7 @@ namespace QuameNix
             // Attacking spans from the wind-up end plus MinionDelay, measured from the cooldown
             // start (until - attackCooldown), to the cooldown end.
             bool attacking = Time.time < until && Time.time > lastCooldown - (dash?.attackCooldown ?? 0) + (dash?.chargeAttackDelay ?? MinionDelay) + MinionDelay;
-            Flash(attacking, 4);
+            Flash(attacking, FlashRate);
             foreach (var (h, base_) in hunts)
                 h.huntHoldDistance = attacking ? Mathf.Max(base_, BackOff) : base_;   // hold off while she winds up
 
