@@ -236,28 +236,28 @@ internal static class BossRoom
                 if (Vector3.Dot(h.normal, up) < .7f) continue; // too steep to be floor
                 // Depth under the rim in 0.75 m buckets: a hit 3 m down lands in bucket 4.
                 int k = Mathf.RoundToInt(Vector3.Dot(rim - h.point, up) / 0.75f);
-                if (!by.TryGetValue(k, out HashSet<int> rings)) rings = by[k] = new();
-                rings.Add(rid);
+                if (!by.TryGetValue(k, out HashSet<int> rays)) rays = by[k] = new();
+                rays.Add(rid);
             }
-        List<(float, float)> rings_ = new();
+        List<(float, float)> rings = new();
         foreach (int k in by.Keys.OrderBy(v => v))
         {
             HashSet<int> sides = new(by[k]);
             // Adding the next bucket down keeps a floor whose hits straddle a bucket edge from
             // dropping under half coverage.
-            if (by.TryGetValue(k + 1, out HashSet<int> up2)) sides.UnionWith(up2);
+            if (by.TryGetValue(k + 1, out HashSet<int> below)) sides.UnionWith(below);
             float covered = sides.Count / 36f;
             // Skips thin buckets and any within BarrelGap of a ring already taken, so one floor
             // gives one ring.
-            if (covered < .5f || rings_.Any(r => Mathf.Abs(r.Item1 - k * 0.75f) < BarrelGap)) continue;
+            if (covered < .5f || rings.Any(r => Mathf.Abs(r.Item1 - k * 0.75f) < BarrelGap)) continue;
             float flat = Wall(rim - up * (k * 0.75f - 1.5f), up);
             if (flat <= 0f) break;
             // A wall more than 30 % off the shaft's radius means the shaft has ended, so deeper
             // buckets are not rings.
             if (Mathf.Abs(flat - reach) > reach * .3f) break;
-            rings_.Add((k * 0.75f, covered));
+            rings.Add((k * 0.75f, covered));
         }
-        return rings_;
+        return rings;
     }
 
     private static bool OnRing(Vector3 rim, Vector3 up, float a, float wall, float depth, List<Vector3> placed, out Vector3 at)
