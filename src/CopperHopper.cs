@@ -507,11 +507,11 @@ namespace QuameNix
                 if (ball == null || ball.dead || !HopperBall.Is(ball)) continue; // only balls
                 var brb = ball.GetComponent<Rigidbody>();
                 if (brb == null) continue;
-                var shellZone = Distance(ball.transform.position, out var drop);
+                var shellZone = Distance(ball.transform.position, out var nearest);
                 // The reach is the ball's radius plus its travel this step, at least 0.3 m. A ball
                 // at 20 m/s with a 0.02 s step reaches 20 * 0.02 * 1.5 = 0.6 m ahead.
                 if (shellZone > (ball.transform.lossyScale.x * 0.5f) + Mathf.Max(0.3f, brb.linearVelocity.magnitude * Time.fixedDeltaTime * 1.5f)) continue; // touching its surface, or about to this frame
-                var dir = (drop - ball.transform.position).normalized;   // towards its surface
+                var dir = (nearest - ball.transform.position).normalized;   // towards its surface
                 // Only the part of its velocity aimed at the surface counts, so a grazing or
                 // retreating ball gives 0.
                 float speed = Mathf.Max(0f, Vector3.Dot(brb.linearVelocity, dir));
