@@ -96,10 +96,10 @@ namespace QuameNix
         {
             var p = ENT_Player.playerObject;
             if (p == null || p.dead) return;
-            var up = p.transform.position + Vector3.up * 0.5f - at;
+            var offset = p.transform.position + Vector3.up * 0.5f - at;
             // The reach is three body radii; a 0.5 m body reaches 1.5 m.
-            if (up.magnitude > bodyRadius * BurstRadiusMult) return;
-            var from = Vector3.ProjectOnPlane(up, Vector3.up);
+            if (offset.magnitude > bodyRadius * BurstRadiusMult) return;
+            var from = Vector3.ProjectOnPlane(offset, Vector3.up);
             // Directly above or below, there is no sideways direction, so the push is straight up.
             from = from.sqrMagnitude > 1e-4f ? from.normalized : Vector3.zero;
             // For a purely sideways offset this is (0.4, 0.6) normalised, about (0.55, 0.83), or
@@ -234,10 +234,9 @@ namespace QuameNix
                             // The velocity is set to reach the next curve point in one physics
                             // step rather than moving the body there. The solver still moves it,
                             // so it can hit things on the way.
-                            var p = (u * u * hold + 2f * u * t * bend +
-                                     t * t * end - rigid.position) /
-                                    Time.fixedDeltaTime;
-                            rigid.linearVelocity = p;
+                            rigid.linearVelocity = (u * u * hold + 2f * u * t * bend +
+                                                    t * t * end - rigid.position) /
+                                                   Time.fixedDeltaTime;
                             // At the end of the curve it keeps going straight,
                             // along the curve's last direction.
                             if (t >= 1f)
