@@ -293,8 +293,7 @@ namespace QuameNix {
         private static void Pull(HandItem_Shoot_Grapple g, Wire w, Vector3 tether) {
             ENT_Player player = g.hand.GetPlayer();
             float dt = Time.deltaTime;
-            Vector3 point = w.reach;
-            Vector3 toward = point - tether;
+            Vector3 toward = w.reach - tether;
             float dist = toward.magnitude;
             // Close enough to the hook: the pull is over and the piton reels in.
             if (dist < Arrive) { Back(g, w); return; }
@@ -391,9 +390,9 @@ namespace QuameNix {
             if (w.rope == null) return;
             Transform rt = w.rope.transform;
             rt.position = w.reach;
-            Vector3 east = w.reach - tether;
+            Vector3 away = w.reach - tether;
             // LookRotation needs a nonzero direction, so a zero gap keeps the last facing.
-            if (east.sqrMagnitude > 0.0001f) rt.rotation = Quaternion.LookRotation(east);
+            if (away.sqrMagnitude > 0.0001f) rt.rotation = Quaternion.LookRotation(away);
             if (w.head != null) {
                 w.head.gameObject.SetActive(true);
                 w.head.localPosition = Vector3.zero;
