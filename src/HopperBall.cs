@@ -613,7 +613,7 @@ static class HopperBall
             // If the actual speed along the surface has fallen below half the intended one
             // (blocked or slowed by a hit), the intended speed restarts from the actual one
             // instead of pushing at a stale high value.
-            if (current < speed * .5f) speed = Mathf.Max(MinSpeed, current);
+            if (current < speed * HeldBack) speed = Mathf.Max(MinSpeed, current);
             var want = Tangent(to);
             // When the player is more than 2 m straight out from the surface and less than 1 m
             // across it, there is no useful heading along the surface, so the ball heads for the
@@ -720,7 +720,7 @@ static class HopperBall
                 var route = Tangent(to);
                 // The turn is never slower than a 2 m turning radius at the current speed allows,
                 // so a fast charge can still curve in.
-                dir = Vector3.RotateTowards(dir, pull.normalized, Mathf.Max(TurnFor(route.magnitude), speed / 2f * Mathf.Rad2Deg) * Mathf.Deg2Rad * dt, 0f).normalized;
+                dir = Vector3.RotateTowards(dir, pull.normalized, Mathf.Max(TurnFor(route.magnitude), speed / ArcTurnRadius * Mathf.Rad2Deg) * Mathf.Deg2Rad * dt, 0f).normalized;
             }
         }
 
@@ -792,11 +792,11 @@ static class HopperBall
             if (ahead.sqrMagnitude < .01f) return false;
             ahead.Normalize();
             var start = transform.position;
-            if (Cast(start, ahead, R + 0.3f, out _)) return false;
+            if (Cast(start, ahead, R + StepLook, out _)) return false;
             // A step is a low lip: nothing at centre height within R + 0.3, but a steep face
             // (normal y at most 0.7) lower down. The ball is then lifted by one step's travel and
             // carried forward.
-            if (!Cast(start - Vector3.up * (R * CeilingDot), ahead, R + 0.3f, out var lip) || lip.normal.y > FloorNormal) return false;
+            if (!Cast(start - Vector3.up * (R * CeilingDot), ahead, R + StepLook, out var lip) || lip.normal.y > FloorNormal) return false;
             rb.useGravity = false;
             rb.position = start + Vector3.up * speed * Time.fixedDeltaTime;
             rb.linearVelocity = ahead * speed;
@@ -1071,7 +1071,7 @@ static class HopperBall
             if (Vector3.Distance(nearest, transform.position) > R + 0.15f) return;
             // Balls in a swarm stay on the floor, so they cannot strike more than 0.3 m above
             // their centre.
-            if (FloorOnly && nearest.y - transform.position.y > 0.3f) return;
+            if (FloorOnly && nearest.y - transform.position.y > LowHit) return;
             if (swarm != null)
             {
                 swarm.Hit();
