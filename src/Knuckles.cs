@@ -63,7 +63,7 @@ internal static class Knuckles
         }
         var clone = prefab.itemData.GetClone();
         try { Inventory.instance.AddItemToHand(clone, 0); }
-        catch (Exception second) { ArenaPlugin.Log.LogWarning($"Knuckles: {second.Message}, into the inventory instead"); Inventory.instance.AddItemToInventoryScreen(new Vector3(0, 0, 1), clone, true); }
+        catch (Exception e) { ArenaPlugin.Log.LogWarning($"Knuckles: {e.Message}, into the inventory instead"); Inventory.instance.AddItemToInventoryScreen(new Vector3(0, 0, 1), clone, true); }
     }
 
     /// <summary>
@@ -218,8 +218,8 @@ internal static class Knuckles
                     other.ClearDropObject();
                 }
             // Two hands, 0 and 1: the knuckles fill the other one too.
-            var borrow = playerHand.id == 0 ? 1 : 0;
-            if (__instance.itemHands[borrow].currentItem == null) __instance.AddItemToHand(prefab.itemData.GetClone(), borrow);
+            var otherHand = playerHand.id == 0 ? 1 : 0;
+            if (__instance.itemHands[otherHand].currentItem == null) __instance.AddItemToHand(prefab.itemData.GetClone(), otherHand);
         }
         finally { pairing = false; }
     }
@@ -444,19 +444,19 @@ internal static class Knuckles
             : frames[pick[0]];
         drawn.glove.color = Tint();
         if (drawn.outline.Length == 0) return;
-        var halo = Mathf.Max(drawn.glove.sprite != null ? drawn.glove.sprite.bounds.size.x : 0, drawn.glove.sprite != null ? drawn.glove.sprite.bounds.size.y : 0);
+        var side = Mathf.Max(drawn.glove.sprite != null ? drawn.glove.sprite.bounds.size.x : 0, drawn.glove.sprite != null ? drawn.glove.sprite.bounds.size.y : 0);
         for (int i = 0; i < drawn.outline.Length; i++)
         {
-            var halo_ = drawn.outline[i];
-            halo_.sprite = drawn.glove.sprite;
-            halo_.flipX = drawn.glove.flipX;
+            var halo = drawn.outline[i];
+            halo.sprite = drawn.glove.sprite;
+            halo.flipX = drawn.glove.flipX;
             // Hidden at zero charge, solid while filling, pulsing once full.
-            halo_.color = new Color(1, 1, 1, shownCharge >= 1 ? Pulse : shownCharge > 0 ? 1 : 0);
+            halo.color = new Color(1, 1, 1, shownCharge >= 1 ? Pulse : shownCharge > 0 ? 1 : 0);
             var angle = i * Mathf.PI * 2 / drawn.outline.Length;
             // Eight copies sit 45° apart, each pushed out by the larger side of the sprite times
             // OutlineWidth times the charge. A 2-unit sprite at half charge is offset 2 × 0.06 ×
             // 0.5 = 0.06; at full charge the scale swings between 0.6 and 1 with the pulse.
-            halo_.transform.localPosition = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0) * halo * OutlineWidth * (shownCharge >= 1 ? 0.6f + 0.4f * Pulse : shownCharge);
+            halo.transform.localPosition = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0) * side * OutlineWidth * (shownCharge >= 1 ? 0.6f + 0.4f * Pulse : shownCharge);
         }
     }
 
@@ -475,11 +475,11 @@ internal static class Knuckles
             var crouched = ENT_Player.playerObject != null && ENT_Player.playerObject.IsCrouching();
             // One pulse lasts PulseTime, 1.5 s, or 0.375 s while crouching. Wrapping at 2π keeps
             // the phase from growing without bound.
-            pulsePhase = Mathf.Repeat(pulsePhase + Time.deltaTime * (crouched ? 4 : 1) * 2 * Mathf.PI / PulseTime, 2 * Mathf.PI);
+            pulsePhase = Mathf.Repeat(pulsePhase + Time.deltaTime * (crouched ? PrimedPulse : 1) * 2 * Mathf.PI / PulseTime, 2 * Mathf.PI);
         }
-        var ruby = Upgrades.Has("arena_knuckle_third") ? Upgrades.Ruby : Upgrades.Has("arena_knuckle_second") ? Upgrades.Platinum : Gold;
-        if (shownCharge < 1) return ruby;
-        return Color.Lerp(ruby, Color.white, PulseBright * Pulse);
+        var color = Upgrades.Has("arena_knuckle_third") ? Upgrades.Ruby : Upgrades.Has("arena_knuckle_second") ? Upgrades.Platinum : Gold;
+        if (shownCharge < 1) return color;
+        return Color.Lerp(color, Color.white, PulseBright * Pulse);
     }
 
     private static float pulsePhase;
