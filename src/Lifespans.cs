@@ -106,7 +106,7 @@ namespace QuameNix
             bool fresh = !File.Exists(File_);
             // Only a missing file gets the default 600 s mini-boss hold.
             if (fresh) holds["miniboss"] = MiniHold;   // a new file starts with a hold for mini-boss (and big) rooms
-            bool read = false;
+            bool filled = false;
             try
             {
                 if (File.Exists(File_))
@@ -127,10 +127,10 @@ namespace QuameNix
                 }
             }
             catch (Exception ex) { ArenaPlugin.Log.LogWarning("Lifespans: reading: " + ex.Message); }
-            // From here "read" marks kinds that had to be filled in, which forces a save.
-            read = false;
-            foreach (var k in Kinds) if (!spans.ContainsKey(k)) { spans[k] = Fallback(k); read = true; }
-            if (read || fresh) Save();
+            // From here "filled" marks kinds that had to be filled in, which forces a save.
+            filled = false;
+            foreach (var k in Kinds) if (!spans.ContainsKey(k)) { spans[k] = Fallback(k); filled = true; }
+            if (filled || fresh) Save();
             return spans;
         }
         private static readonly Dictionary<string, float> holds = new Dictionary<string, float>();
