@@ -53,7 +53,7 @@ namespace QuameNix
             new List<(Denizen who, Collider body, Vector3 at, float dist)>();
 
         internal static bool Infinite => infinite;
-        internal static float Filled => Mathf.Clamp01((float)charge / Melee.LungeCharge);
+        internal static float Filled => Mathf.Clamp01(charge / Melee.LungeCharge);
 
         public static void Register()
         {
