@@ -212,7 +212,7 @@ namespace QuameNix
             {
                 if (Raging) return RageGap;
                 if (Calm) return 1f;
-                return stage == Stage.Swat ? 3f / Hunters : 0f;
+                return stage == Stage.Swat ? ChaseCycle / Hunters : 0f;
             }
         }
         private float MissHold
