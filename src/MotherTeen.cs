@@ -134,11 +134,11 @@ internal class MotherTeen : MonoBehaviour
 
         // Tint the body and the roots purple; the body's paint and textures are kept so the
         // shield can be painted over them.
-        bool Tentacle(Renderer r) =>
+        bool IsMesh(Renderer r) =>
             r is MeshRenderer || r is SkinnedMeshRenderer;
         foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
         {
-            if (!Tentacle(r)) continue;
+            if (!IsMesh(r)) continue;
             // A renderer counts as root when it sits under any tongue's transform.
             bool onRoot = tongues.tongues.Any(x => x && x.tongue && r.transform.IsChildOf(x.tongue));
             foreach (Material mat in r.materials)
@@ -436,7 +436,7 @@ internal class MotherTeen : MonoBehaviour
             if (!MotherBarnacle.FirstHit(base.transform, from, goal, Reach, tongues.hitMask,
                     null, out RaycastHit h)
                 || h.collider.GetComponentInParent<GameEntity>()
-                || Vector3.Distance(h.point, base.transform.position) < size / 2f + 2f)
+                || Vector3.Distance(h.point, base.transform.position) < size / 2f + MinOut)
                 { continue; }
             if (MotherBarnacle.PastBarrel(from, h.point))
             { continue; }
