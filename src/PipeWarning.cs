@@ -155,7 +155,7 @@ namespace QuameNix {
                 float near(AnnouncementSource a) {
                     return Vector3.Distance(a.transform.position, player.transform.position);
                 }
-                AnnouncementSource anyone = announcers == null ? null
+                AnnouncementSource nearest = announcers == null ? null
                     : announcers.Where(a => a != null && player != null).OrderBy(near).FirstOrDefault();
 
                 // One source for everything, so the public address system never talks over
@@ -169,12 +169,12 @@ namespace QuameNix {
                 }
                 // The nearest announcer's mixer group is borrowed, and spatialBlend 0 keeps the
                 // warning at full level wherever the player is.
-                speaker.outputAudioMixerGroup = anyone != null
-                    ? anyone.GetComponent<AudioSource>()?.outputAudioMixerGroup : null;
+                speaker.outputAudioMixerGroup = nearest != null
+                    ? nearest.GetComponent<AudioSource>()?.outputAudioMixerGroup : null;
                 speaker.clip = made;
                 speaker.volume = 1f;
                 speaker.Play();
-                ArenaPlugin.Log.LogInfo($"PipeWarning: {Seconds(mix):0.#} s on {anyone?.name ?? "no announcer"}'s channel");
+                ArenaPlugin.Log.LogInfo($"PipeWarning: {Seconds(mix):0.#} s on {nearest?.name ?? "no announcer"}'s channel");
             } catch (Exception ex) {
                 ArenaPlugin.Log.LogWarning("PipeWarning: " + ex.Message + ", subtitles only");
                 // With no audio lengths, the subtitles fall back to the estimated reading times.
@@ -194,11 +194,11 @@ namespace QuameNix {
             // Each slice is scaled so its RMS reaches the given level, but by at most MostGain. An
             // all-silent slice keeps gain 1.
             float gain = rms > 0f ? Mathf.Min(level / rms, MostGain) : 1f;  // quietest delivery cannot go to full
-            var at = Rate * Fade;
+            var ramp = Rate * Fade;
             for (int f = a; f < b; f++) {
                 // The gain ramps over Rate × Fade = 352.8 frames at each edge. The first and last
                 // frames are zero, so slices join without clicks.
-                float x = gain * Mathf.Clamp01(Mathf.Min(f - a, b - f - 1) / at);
+                float x = gain * Mathf.Clamp01(Mathf.Min(f - a, b - f - 1) / ramp);
                 for (int c = 0; c < Channels; c++) mix.Add(Limit(from[f * Channels + c] * x));
             }
         }
