@@ -232,7 +232,7 @@ internal static class LevelEdits
                 if (o != null) { UnityEngine.Object.Destroy(o.gameObject); things.Remove(o); dropped++; }
             }
         }
-        var boatig = new List<GameObject>();
+        var children = new List<GameObject>();
         foreach (var e in s.entries.Where(x => x.add))
         {
             // Child barnacles are spawned first and joined to mothers only after the loop, so it
@@ -245,7 +245,7 @@ internal static class LevelEdits
                 {
                     var g = UnityEngine.Object.Instantiate(cl, t0.TransformPoint(e.pos), t0.rotation * e.rot, t0);
                     g.AddComponent<Made>().preset = name;
-                    boatig.Add(g);
+                    children.Add(g);
                     made++;
                 }
                 continue;
@@ -253,7 +253,7 @@ internal static class LevelEdits
             if (e.id == "arenaboss_barnacle_mother")
             {
                 // When no size was saved (0), the mother gets a size of 6.
-                var g = MotherBarnacle.Spawn(t0.TransformPoint(e.pos), t0.rotation * e.rot * Vector3.forward, e.size > 0 ? e.size : 6, t0);
+                var g = MotherBarnacle.Spawn(t0.TransformPoint(e.pos), t0.rotation * e.rot * Vector3.forward, e.size > 0 ? e.size : MotherBarnacle.DefaultDiameter, t0);
                 if (g == null) { ArenaPlugin.Log.LogWarning($"Preset {name}: no 'Denizen_Barnacle_Small' in the game."); continue; }
                 g.AddComponent<Made>().preset = name;
                 made++;
@@ -268,7 +268,7 @@ internal static class LevelEdits
             made++;
         }
         // each child barnacle is joined to the nearest mother
-        foreach (var cg in boatig)
+        foreach (var cg in children)
             (MotherBarnacle.Nearest(cg.transform.position))?.Adopt(cg);
         ArenaPlugin.Log.LogInfo($"Preset {name}: {made} put in, {dropped} taken away");
     }
