@@ -281,8 +281,8 @@ namespace QuameNix
             if (miniFirst && miniRoom > 0)
             {
                 // The rest area that follows the big room moves to the front together with it.
-                int stair = plan.Count > miniRoom + 1 && plan[miniRoom + 1].room == Room.Safe ? 2 : 1;
-                var goes = plan.GetRange(miniRoom, stair); plan.RemoveRange(miniRoom, stair); plan.InsertRange(0, goes);
+                int take = plan.Count > miniRoom + 1 && plan[miniRoom + 1].room == Room.Safe ? 2 : 1;
+                var goes = plan.GetRange(miniRoom, take); plan.RemoveRange(miniRoom, take); plan.InsertRange(0, goes);
             }
             var pipeRoom = plan.FindIndex(x => x.room == Room.Pipe);
             // Everything before the first Pipeworks small room is dropped, and the transition
@@ -1161,8 +1161,8 @@ namespace QuameNix
                 // Example: at = 5 keeps rooms 4 to 6 on. Room 3 is also on if room 4 loads
                 // adjacent levels, and room 7 if room 6 does. The Pipeworks-to-Habitation room
                 // stays on while the player is two rooms above it.
-                bool on = Mathf.Abs(i - at) <= 1
-                          || rooms[i].id == "Campaign_Interlude_Pipeworks_To_Habitation_01" && at == i + 2
+                bool on = Mathf.Abs(i - at) <= Near
+                          || rooms[i].id == "Campaign_Interlude_Pipeworks_To_Habitation_01" && at == i + KeepElevator
                           || Mathf.Abs(i - at) == 2 && LoadsAdjacent((i + at) / 2);
                 var level = rooms[i].level;
                 if (level != null && level.activeSelf != on) level.SetActive(on);
