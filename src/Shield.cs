@@ -153,7 +153,7 @@ namespace QuameNix
         {
             // With a scale of 2, anything farther than 4 m counts as a shot. A null source always
             // counts as a shot.
-            return src == null || Vector3.Distance(from, you.transform.position) > 3f + src.transform.lossyScale.x * 0.5f;
+            return src == null || Vector3.Distance(from, you.transform.position) > MeleeReach + src.transform.lossyScale.x * 0.5f;
         }
 
         private static void Push(GameEntity src, ENT_Player you)
