@@ -395,7 +395,7 @@ class ShockWave : MonoBehaviour
             if (CL_GameManager.gMan != null && CL_GameManager.gMan.isPaused) return;
             // This stays 1 until the last second of the stun, then falls to 0. With 0.5 s left it
             // is 0.5.
-            float t = Mathf.Clamp01((stunUntil - Time.time) / 1f);
+            float t = Mathf.Clamp01((stunUntil - Time.time) / ShakeFade);
             CL_CameraControl.Shake?.Invoke(CameraShake * t * 6f * Time.unscaledDeltaTime);
 
             var player = ENT_Player.playerObject;
