@@ -126,8 +126,8 @@ internal static class SizedMobs
         var at = marker.position;
         var normal = Vector3.up;
         // Barnacles sit on the nearest surface within 3 m of the marker.
-        var kinds = Spawner.Prefab(m.prefab);
-        var barnacleKind = kinds?.GetComponentInChildren<DEN_Barnacle>(true);
+        var prefab = Spawner.Prefab(m.prefab);
+        var barnacleKind = prefab?.GetComponentInChildren<DEN_Barnacle>(true);
         if (barnacleKind != null)
         {
             Vector3[] dirs = { Vector3.up, Vector3.down, Vector3.left, Vector3.right, Vector3.forward, Vector3.back };
@@ -151,7 +151,7 @@ internal static class SizedMobs
             // so size l ends 0.5 m below the marker.
             at -= normal;
         }
-        Make(kinds, m.title, s, at, normal, marker, false);
+        Make(prefab, m.title, s, at, normal, marker, false);
     }
 
     internal static GameObject Make(GameObject prefab, string name, Size s, Vector3 at, Vector3 normal, Transform parent, bool keep)
@@ -159,8 +159,7 @@ internal static class SizedMobs
         var go = Spawner.Spawn(prefab, at, normal, parent, keep);
         if (go == null) return null;
         // For example, size xl on a hopper gives "XL Hopper".
-        var title = $"{s.id.ToUpperInvariant()} {name}";
-        go.name = title;
+        go.name = $"{s.id.ToUpperInvariant()} {name}";
         // Scale the whole tree; lift everything but barnacles off the surface by the extra size.
         go.transform.localScale *= s.mult;
         var barnacle = go.GetComponent<DEN_Barnacle>();
@@ -190,8 +189,8 @@ internal static class SizedMobs
                     if (tongue?.tongue == null) continue;
                     if (tongue.tongueDamage == null || tongue.tongueDamage.Count == 0)
                         tongue.tongueDamage = new List<UT_Damage> { tongue.tongue.GetChild(0).GetComponent<UT_Damage>() };
-                    foreach (var silo in tongue.tongueDamage)
-                        if (silo != null) silo.maxHealth = silo.health = silo.maxHealth * s.mult;
+                    foreach (var damage in tongue.tongueDamage)
+                        if (damage != null) damage.maxHealth = damage.health = damage.maxHealth * s.mult;
                 }
             // Size 1 needs no tongue refit, so it stays out of the set.
             if (s.mult != 1f) grown.Add(barnacle);
@@ -212,7 +211,7 @@ internal static class SizedMobs
     private static void ScaleAi(GameObject go, GameEntity ent, float m)
     {
         // Forces scale with sqrt(mult). For example, mult 4 doubles jump and leap force.
-        var area = Mathf.Sqrt(m);
+        var force = Mathf.Sqrt(m);
         if (ent is AIGameEntity ai && ai.sight != null)
             ai.sight.sightDistance *= m;
         // Basic denizen: attacks carry their own geometry/force/damage tables.
@@ -221,8 +220,8 @@ internal static class SizedMobs
             {
                 atk.meleeAttackDistance *= m;
                 atk.chargeAttackDistance *= m;
-                atk.chargeAttackBoost *= area;
-                atk.attackLeapForce *= area;
+                atk.chargeAttackBoost *= force;
+                atk.attackLeapForce *= force;
                 atk.meleeAttackHitDamage *= m;
             }
         // Denizens that keep melee damage on the entity itself.
@@ -231,7 +230,7 @@ internal static class SizedMobs
         var move = (ent as DEN_BasicDenizen)?.movementModule;
         if (move != null)
         {
-            Mul(move, "jumpForce", area);
+            Mul(move, "jumpForce", force);
             Mul(move, "groundedCheckDistance", m);
             Mul(move, "hoverDistance", m);
             Mul(move, "surfaceCheckDistance", m);
