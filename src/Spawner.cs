@@ -111,10 +111,10 @@ namespace QuameNix
                 any = true;
                 var what = args[i];
                 var reps = 0;
-                var n = i + 1 < args.Length && int.TryParse(args[i + 1], out reps);
+                var multi = i + 1 < args.Length && int.TryParse(args[i + 1], out reps);
                 // A typed 0 or negative count still spawns one; more than 10 spawns 10.
-                var count = n ? Mathf.Clamp(reps, 1, 10) : 1;
-                if (n) i++;  // its multiplier already belongs to it, not to the next entity
+                var count = multi ? Mathf.Clamp(reps, 1, 10) : 1;
+                if (multi) i++;  // its multiplier already belongs to it, not to the next entity
                 ArenaPlugin.Log.LogInfo($"spawnentity {what} x{count}");
                 for (var k = 0; k < count; k++) make();
             }
@@ -180,14 +180,13 @@ namespace QuameNix
 
         private static void SpawnMother()
         {
-            var at = LookPoint(out var hit);
-            if (!at) { MapApi.Say("Look at the ceiling / wall to grow her on (within 100 m)."); return; }
+            if (!LookPoint(out var hit)) { MapApi.Say("Look at the ceiling / wall to grow her on (within 100 m)."); return; }
 
             var where = hit.point;
             var normal = hit.normal;
             var kind = "where you look";
             // On a round chute she's the size of its walls.
-            var diameter = 6f;
+            var diameter = MotherBarnacle.DefaultDiameter;
             if (Fit(where, normal, out var centre, out var wall))
             {
                 where = centre;
