@@ -153,11 +153,11 @@ namespace QuameNix
                     Vector3 center = start + Vector3.down * (d.distance - (r - rad));
                     // center.y - r is the ball's lowest point.
                     if (Mathf.Abs(center.y - r - feet) > DropNearFloor) { continue; }              // not on the floor you're standing on
-                    bool row = true;
+                    bool room = true;
                     // Eight horizontal rays, 45 degrees apart, each just short of r.
-                    for (int k = 0; k < 8 && row; k++)
-                        row = !RayHits(center, Quaternion.Euler(0, k * 45f, 0) * Vector3.forward, r * 0.98f); // room all around
-                    if (!row) { continue; }
+                    for (int k = 0; k < 8 && room; k++)
+                        room = !RayHits(center, Quaternion.Euler(0, k * 45f, 0) * Vector3.forward, r * 0.98f); // room all around
+                    if (!room) { continue; }
                     float high = DropHigh;
                     // Headroom is the ceiling distance less a 0.5 margin. With no ceiling within
                     // DropHigh it stays DropHigh, which is at least DropLow, so the spot is taken
