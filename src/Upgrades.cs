@@ -88,7 +88,7 @@ internal static class Upgrades
     {
         // Out-of-range input is clamped, so 0 gives tier 1 and 7 gives tier 3. Tier 1 clears both
         // upgrades.
-        tier = Mathf.Clamp(tier, 1, 3);
+        tier = Mathf.Clamp(tier, 1, MaxTier);
         var second = isHammer ? HammerSecond : KnuckleSecond;
         var third = isHammer ? HammerThird : KnuckleThird;
         Mark(second, tier >= 2);
