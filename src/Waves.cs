@@ -723,7 +723,7 @@ internal static class Waves
                       out int shut, out float score)
     {
         shut = 0; score = 0;
-        int drops = 0, walls = 0;
+        int drops = 0, floors = 0;
         // With a mult of 2, the paws reach 1.2 m, the side rays start 0.6 m up, the drop probe
         // looks 2.6 m down, and the standing sphere has a radius of 0.6 m at 0.9 m up.
         float hang = PerchRadius * mult;                    // scales with the mob's size
@@ -741,13 +741,13 @@ internal static class Waves
             }
 
             // nothing below the paw on this side: a drop
-            if (!Physics.Raycast(p + dip + side * hang, Vector3.down, dip.y + 2f, -1, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(p + dip + side * hang, Vector3.down, dip.y + DropMin, -1, QueryTriggerInteraction.Ignore))
             {
                 shut++; drops++; continue;
             }
 
             // more floor on this side
-            if (++walls > Ring * PerchShare) return false;
+            if (++floors > Ring * PerchShare) return false;
         }
 
         // More than four floor sides already failed, so shut is at least four from here on.
@@ -912,7 +912,7 @@ internal static class Waves
             // by it.
             length += reach;
             // With a scan of 20, a tongue must reach at least 6 m.
-            if (reach < r.scan * 0.3f) continue;           // too short
+            if (reach < r.scan * MinReach) continue;           // too short
             if (SegmentGap(o, o + d * reach, entrance.position, exit.position) > MaxGap) continue;
 
             float open = Open(o, d, reach);
